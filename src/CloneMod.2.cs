@@ -4,6 +4,8 @@ using BoneLib.BoneMenu;
 using BoneLib;
 using System;
 
+namespace CloneMod;
+
 public partial class CloneMod : MelonMod
 {
     private void BuildMenu() {
@@ -23,12 +25,12 @@ public partial class CloneMod : MelonMod
         root.CreateFunction("Freeze Now", Color.cyan, () => RunActive(w => w.FreezeNow()));
         root.CreateFunction("Unfreeze", yellow, () => RunActive(w => w.Unfreeze()));
         AddBool(root, "Pelvis: PINNED / FREE", gold, PrefPelvisPinned,
-            v => RunActive(w => w.SetPelvisPin(v), apply: false));
+            v => RunActive(w => w.SetPelvisPin(v), requireSpawn: false));
         // Undo/Redo act on the selected clone only.
         root.CreateFunction("Undo", cyan, () => RunActive(w => w.UndoLoad()));
         root.CreateFunction("Redo", cyan, () => RunActive(w => w.RedoLoad()));
-        root.CreateFunction("Quick Save Pose", Color.green, () => RunActive(w => w.SavePose(0)));
-        root.CreateFunction("Quick Load Pose", Color.cyan, () => RunActive(w => w.LoadPose(0)));
+        root.CreateFunction("Quick Save Pose", Color.green, () => RunActive(w => w.SavePose(0, true)));
+        root.CreateFunction("Quick Load Pose", Color.cyan, () => RunActive(w => w.LoadPose(0, true)));
 
         AddBool(root, "Body Follow (body follows the hand)", yellow, PrefPullBody);
         AddBool(root, "Rigid Attach", magenta, PrefRigid);
@@ -60,9 +62,9 @@ public partial class CloneMod : MelonMod
         // Pose save/load slots
         var store = root.CreatePage("Poses (save/load)", cyan);
         AddInt(store, "Slot", cyan, PrefSlot, 1, 1, POSE_SLOTS,
-            v => RunActive(w => w.PoseInfo(v), apply: false));
-        store.CreateFunction("Save To Slot", cyan, () => RunActive(w => w.SavePose(PrefSlot.Value)));
-        store.CreateFunction("Load Slot", cyan, () => RunActive(w => w.LoadPose(PrefSlot.Value)));
+            v => RunActive(w => w.PoseInfo(v), requireSpawn: false));
+        store.CreateFunction("Save To Slot", cyan, () => RunActive(w => w.SavePose(PrefSlot.Value, true)));
+        store.CreateFunction("Load Slot", cyan, () => RunActive(w => w.LoadPose(PrefSlot.Value, true)));
         store.CreateFunction("Save To Next Free Slot", cyan, () => RunActive(w => w.SaveNextFree()));
         store.CreateFunction("Delete Slot", Color.red, () => RunActive(w => w.DeletePose(PrefSlot.Value)));
         AddBool(store, "Auto-Freeze On Load", cyan, PrefLoadFreeze);
@@ -128,7 +130,7 @@ public partial class CloneMod : MelonMod
         ragPage.CreateFunction("Toggle Ragdoll", orange,
             () => RunActive(w => w.ToggleRagdoll()));
         AddBool(ragPage, "Grab Mode (grab = toggle)", orange, PrefRagdollGrab,
-            v => RunActive(w => w.OnRagdollModeChanged(v), apply: false));
+            v => RunActive(w => w.OnRagdollModeChanged(v), requireSpawn: false));
         AddBool(ragPage, "Rigid Grab", orange, PrefRagRigidGrab);
         AddFloat(ragPage, "Ragdoll Grab Strength", orange, PrefRagGrabStrength, 0.25f, 0.25f, 5f);
         var advRag = ragPage.CreatePage("Advanced", orange);
@@ -161,13 +163,13 @@ public partial class CloneMod : MelonMod
             v =>
             {
                 CloneMod w = ActiveWorker;
-                if (v && w != null) w.RescanColliders(persist: true);
+                if (v && w != null) w.RescanColliders(log: true);
             });
         AddBool(colP, "Include Avatar Colliders", mint, PrefIncludeAvatarColliders,
             v =>
             {
                 CloneMod w = ActiveWorker;
-                if (v && w != null) w.RescanColliders(persist: true);
+                if (v && w != null) w.RescanColliders(log: true);
             });
         AddBool(colP, "Body Colliders For Clone Physics", mint, PrefBodyCollidersForClonePhysics,
             v =>
@@ -182,7 +184,7 @@ public partial class CloneMod : MelonMod
                 }
             });
         colP.CreateFunction("Rescan Colliders", mint,
-            () => RunActive(w => w.RescanColliders(persist: true)));
+            () => RunActive(w => w.RescanColliders(log: true)));
 
         var physP = root.CreatePage("Physics", mauve);
         AddBool(physP, "Reset Physics On Freeze", mauve, PrefResetPhysicsOnFreeze);

@@ -11,6 +11,8 @@ using Il2CppSLZ.Marrow.Warehouse;
 using MelonLoader;
 using UnityEngine;
 
+namespace CloneMod;
+
 public partial class CloneMod : MelonMod
 {
     // --- Static helpers ---

@@ -3,16 +3,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Il2CppSLZ.Marrow;
-using Il2CppSLZ.Marrow.Interaction;
-using Il2CppSLZ.Marrow.Pool;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Injection;
 using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
 using BoneLib;
 using BoneLib.BoneMenu;
 using BoneLib.Notifications;
+
+namespace CloneMod;
 
 public partial class CloneMod : MelonMod
 {

@@ -5,6 +5,8 @@ using UnityEngine;
 using MelonLoader;
 using BoneLib;
 
+namespace CloneMod;
+
 public partial class CloneMod : MelonMod
 {
     private void DeletePose(int slot)

@@ -1,17 +1,16 @@
 using BoneLib;
 using BoneLib.BoneMenu;
 using HarmonyLib;
-using Il2CppInterop.Runtime.Attributes;
-using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;
-using Il2CppSLZ.Marrow.PuppetMasta;
 using MelonLoader;
 using MelonLoader.Utils;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+
+namespace CloneMod;
 
 public partial class CloneMod : MelonMod
 {
@@ -175,7 +174,7 @@ public partial class CloneMod : MelonMod
     }
     private void SetEyesBoth(EyesTargetSource src)
     {
-        PrefEyesMode.Value = (int)EyesMode.Aim;
+        PrefEyesMode.Value = (int)EyesMode.Target;
         PrefEyesLeftTarget.Value = (int)src;
         PrefEyesRightTarget.Value = (int)src;
         PrefEyesLinkTargets.Value = true;
@@ -185,7 +184,7 @@ public partial class CloneMod : MelonMod
     }
     private void SetEyeSingle(bool leftEye, EyesTargetSource src)
     {
-        PrefEyesMode.Value = (int)EyesMode.Aim;
+        PrefEyesMode.Value = (int)EyesMode.Target;
         if (leftEye) PrefEyesLeftTarget.Value = (int)src; else PrefEyesRightTarget.Value = (int)src;
         if (PrefEyesLinkTargets.Value) { PrefEyesLeftTarget.Value = (int)src; PrefEyesRightTarget.Value = (int)src; }
         PrefEyesFollowAlways.Value = true;
@@ -216,7 +215,7 @@ public partial class CloneMod : MelonMod
     }
     private void OnLeftEyeTargetChanged() { _cat.SaveToFile(false); }
     private void OnRightEyeTargetChanged() { _cat.SaveToFile(false); }
-    private void LookNowOnce() { PrefEyesMode.Value = (int)EyesMode.Aim; PrefEyesFollowAlways.Value = false; _eyeWeight = 1f; _eyesLimpActive = false; _eyeFrozenActive = false; _cat.SaveToFile(false); RefreshMenuValues(); MelonLogger.Msg("[Clone] Look Now: aim once, then hold."); }
+    private void LookNowOnce() { PrefEyesMode.Value = (int)EyesMode.Target; PrefEyesFollowAlways.Value = false; _eyeWeight = 1f; _eyesLimpActive = false; _eyeFrozenActive = false; _cat.SaveToFile(false); RefreshMenuValues(); MelonLogger.Msg("[Clone] Look Now: aim once, then hold."); }
 
     private Vector3 GetEyeTargetForSource(EyesTargetSource src)
     {

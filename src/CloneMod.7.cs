@@ -4,6 +4,8 @@ using Il2CppSLZ.Marrow;
 using MelonLoader;
 using UnityEngine;
 
+namespace CloneMod;
+
 public partial class CloneMod : MelonMod
 {
     private void SolveTwoBone(Handle h, Vector3 target)

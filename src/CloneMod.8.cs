@@ -2,6 +2,8 @@ using System;
 using MelonLoader;
 using UnityEngine;
 
+namespace CloneMod;
+
 public partial class CloneMod : MelonMod
 {
     // ------------------------------------------------------------------

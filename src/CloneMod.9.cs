@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using UnityEngine;
 using MelonLoader;
 
+namespace CloneMod;
+
 public partial class CloneMod : MelonMod
 {
     // Anatomical ragdoll (humanoid colliders at bone joints)

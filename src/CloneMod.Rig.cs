@@ -9,6 +9,8 @@ using HarmonyLib;
 using UnityEngine;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
+namespace CloneMod;
+
 public partial class CloneMod : MelonMod
 {
     // ── Mirror-safe physics correction ────────────────────────────────

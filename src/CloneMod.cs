@@ -7,6 +7,8 @@ using MelonLoader;
 using UnityEngine;
 using HarmonyLib;
 
+namespace CloneMod;
+
 public partial class CloneMod : MelonMod
 {
     void RefreshInterCloneCollisionIgnores()
@@ -150,7 +152,7 @@ public partial class CloneMod : MelonMod
         // patches are removed.
         DespawnAll();
         // Remove the mirror-physics patches when the melon unloads.
-        try { if (_physicsMirrorHarmony != null) _physicsMirrorHarmony.UnpatchSelf(); } catch { }
+        try { if (_physicsMirrorHarmony != null) _physicsMirrorHarmony.UnpatchAll(_physicsMirrorHarmony.Id); } catch { }
         _physicsMirrorHarmony = null;
         // The patched-method sets are emptied together with the Harmony instance so a later load
         // does not treat those methods as still patched.

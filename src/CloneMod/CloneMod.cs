@@ -3,10 +3,7 @@ using UnityEngine;
 using BoneLib;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppInterop.Runtime.InteropTypes.Fields;
 using Il2CppSLZ.Marrow;
-using Il2CppSLZ.Marrow.PuppetMasta;
-using Il2CppSLZ.Marrow.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,50 +17,6 @@ namespace CloneMod
 {
     public partial class CloneMod : MelonMod
     {
-        internal interface ICloneValue { object BoxedValue { get; set; } ICloneValue CloneForWorker(); }
-        internal sealed class CloneValue<T> : ICloneValue
-        {
-            public CloneValue(MelonLoader.MelonPreferences_Entry<T> entry, T fallback)
-            {
-                Entry = entry;
-                Fallback = fallback;
-            }
-
-            public MelonLoader.MelonPreferences_Entry<T> Entry { get; private set; }
-            private T Fallback { get; set; }
-
-            public T Value
-            {
-                // Without an entry the wrapper reads its own fallback, which is how worker copies
-                // hold per-clone values apart from the saved preference.
-                get { return Entry != null ? Entry.Value : Fallback; }
-                set { if (Entry != null) Entry.Value = value; else Fallback = value; }
-            }
-
-            object ICloneValue.BoxedValue
-            {
-                get { return Value; }
-                // A value of the wrong type, or null, falls back to the construction default
-                // rather than throwing, so menu code can pass loosely typed values.
-                set { Value = value is T ? (T)value : Fallback; }
-            }
-
-            /// <summary>
-            /// A worker copy has no saved entry, so writes to it change only that clone's in-memory
-            /// value and never reach the shared preference file.
-            /// </summary>
-            ICloneValue ICloneValue.CloneForWorker() { return new CloneValue<T>(null, Value); }
-
-            public static T operator *(CloneValue<T> left, float right)
-            {
-                // Boxes through object so a float-typed value can be scaled; with any T other than
-                // float the unboxing cast throws InvalidCastException at run time.
-                return (T)(object)((float)(object)left.Value * right);
-            }
-
-            public static implicit operator T(CloneValue<T> value) { return value.Value; }
-        }
-
         #region CloneInstance
         // MAX_CLONES = maximum clones. POSE_SLOTS = maximum saved poses.
         private const int MAX_CLONES = 5, POSE_SLOTS = 30;
