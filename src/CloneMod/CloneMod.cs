@@ -56,7 +56,7 @@ namespace CloneMod
         private GameObject _clone, _pivot, _srcGO;
         private bool _isWorker, _spawnPending;
         private CloneMod _manager;
-        private int _active = -1;            // active clone index.
+        private int _active = 0;             // active clone index.
         private CloneMod _interactionWorker;
         private GameObject _hereLabelObject;
         private float _hereLabelUntil;

@@ -326,6 +326,13 @@ namespace UnityEngine
             for (int i = 0; i < t.childCount; i++) Collect(t.GetChild(i), includeInactive, found);
         }
 
+        public static GameObject Find(string name)
+        {
+            foreach (GameObject go in Alive<GameObject>())
+                if (go.name == name && go.activeInHierarchy) return go;
+            return null;
+        }
+
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
