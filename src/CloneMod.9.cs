@@ -476,7 +476,13 @@ public partial class CloneMod : MelonMod
         if (rb.rb == null) return;
         if (_ragLp != null && _ragLr != null && _idx != null && rb.t != null && rb.px != null
             && _idx.TryGetValue(rb.t.GetInstanceID(), out int ci) && ci > 0 && ci < _ragLp.Length)
-        { rb.t.localPosition = _ragLp[ci]; rb.t.localRotation = _ragLr[ci]; rb.px.position = rb.t.position; rb.px.rotation = rb.t.rotation; }
+        {
+            rb.t.localPosition = _ragLp[ci]; rb.t.localRotation = _ragLr[ci]; rb.px.position = rb.t.position;
+            // The segment frame is not the bone's own frame: it is the bone's matrix undone by rel,
+            // so DriveRagdoll reads the rest pose back from it.
+            Matrix4x4 pm = rb.t.localToWorldMatrix * rb.rel.inverse;
+            rb.px.rotation = Quaternion.LookRotation(V3(pm.GetColumn(2)), V3(pm.GetColumn(1)));
+        }
         rb.rb.velocity = Vector3.zero; rb.rb.angularVelocity = Vector3.zero; rb.rb.isKinematic = true;
     }
 
