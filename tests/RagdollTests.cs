@@ -59,6 +59,10 @@ public class RagdollTests
             Assert.NotNull(p.GetComponent<Collider>());
             Assert.Equal(hb == HumanBodyBones.Hips, p.GetComponent<ConfigurableJoint>() == null);
         }
+        // The parts ignore each other and the player's hands; the joints, not contacts, part them.
+        Collider head = Part(HumanBodyBones.Head).GetComponent<Collider>();
+        Assert.True(Physics.GetIgnoreCollision(head, Part(HumanBodyBones.LeftFoot).GetComponent<Collider>()));
+        Assert.True(Physics.GetIgnoreCollision(head, h.PlayerPart("lefthand").GetComponent<Collider>()));
         ConfigurableJoint arm = Part(HumanBodyBones.LeftUpperArm).GetComponent<ConfigurableJoint>();
         Assert.Equal(Body(HumanBodyBones.UpperChest), arm.connectedBody);
         Assert.Equal((-160f, 60f, 80f, 100f), (arm.lowAngularXLimit.limit, arm.highAngularXLimit.limit, arm.angularYLimit.limit, arm.angularZLimit.limit));
