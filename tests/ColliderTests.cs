@@ -60,8 +60,8 @@ public class ColliderTests
         h.Set("Player Colliders Affect Clone", "on");
         Assert.Empty(tail.m_Colliders);
         h.Set("Include Avatar Colliders", "on");
+        Assert.Equal("[CloneMod] [Clone] Colliders linked: 1 -> 2 physics comps", MelonLogger.Lines.Last());
         Assert.Equal(new Component[] { AvatarCollider(h) }, tail.m_Colliders);
-        Assert.Contains("[CloneMod] [Clone] Colliders linked: 1 -> 2 physics comps", MelonLogger.Lines);
         h.Press("Rescan Colliders");
         Assert.Single(tail.m_Colliders);
 

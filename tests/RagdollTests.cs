@@ -92,9 +92,9 @@ public class RagdollTests
         h.Frames(1);
 
         h.Press("Toggle Ragdoll");
+        Assert.Equal("[CloneMod] Clone unragdolled.", MelonLogger.Lines.Last());
         h.Frames(1);
         Assert.Null(Part(HumanBodyBones.Hips));
-        Assert.Contains("[CloneMod] Clone unragdolled.", MelonLogger.Lines);
         Near(hips0, bones[0].position);
         for (int i = 0; i < bones.Length; i++) Assert.True(Quaternion.Angle(before[i], bones[i].localRotation) < 0.01f, Mapped[i].ToString());
     }
