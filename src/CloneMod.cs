@@ -238,6 +238,8 @@ public partial class CloneMod : MelonMod
 
     void RefreshMenuValues()
     {
+        // The menu elements belong to the manager, so a worker hands the refresh to it.
+        if (_isWorker) { if (_manager != null) _manager.RefreshMenuValues(); return; }
         for (int i = 0; i < _menuEls.Count; i++)
         {
             // Menu elements are written through a reflected Value property, so element types
