@@ -329,7 +329,7 @@ public partial class CloneMod : MelonMod
         // Three yields wait three rendered frames.
         for (int i = 0; i < 3; i++) yield return null;
         try { RebuildPhysHandles(); } catch { }
-        try { SetupEyes(); } catch { }
+        try { SetupEyes(); RebuildEyeHandles(); } catch { }
         try { LogPhysicsDebugOnce(); } catch { }
     }
 
