@@ -186,7 +186,9 @@ public partial class CloneMod : MelonMod
     {
         PrefEyesMode.Value = (int)EyesMode.Target;
         if (leftEye) PrefEyesLeftTarget.Value = (int)src; else PrefEyesRightTarget.Value = (int)src;
-        if (PrefEyesLinkTargets.Value) { PrefEyesLeftTarget.Value = (int)src; PrefEyesRightTarget.Value = (int)src; }
+        // A target for one eye unlinks the eyes ("Both" links them again), so the other eye keeps
+        // its own target.
+        PrefEyesLinkTargets.Value = false;
         PrefEyesFollowAlways.Value = true;
         _eyeWeight = 1f; _eyesLimpActive = false; _eyeFrozenActive = false;
         _cat.SaveToFile(false); RefreshMenuValues(); MelonLogger.Msg($"[Clone] {(leftEye ? "Left" : "Right")} eye -> {src}");
