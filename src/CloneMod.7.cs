@@ -249,9 +249,9 @@ public partial class CloneMod : MelonMod
         for (int i = 0; i < _handles.Count; i++)
         {
             Handle h = _handles[i];
-            // Types 3, 4, 5 and neck/head handles (type 1, role 3) are never pushed by touch.
+            // Types 3, 4, 5 and neck/head handles (type 1, role 1) are never pushed by touch.
             if (h.type == 3 || h.type == 4 || h.type == 5) continue;
-            if (h.type == 1 && h.role == 3) continue;
+            if (h.type == 1 && h.role == 1) continue;
             if (h.a == null || h.c == null) continue;
             if (h.type == 0 && h.b == null) continue;       // two-bone handles read both bones
 
