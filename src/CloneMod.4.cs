@@ -307,6 +307,9 @@ public partial class CloneMod : MelonMod
         {
             if (PrefPelvisPinned != null) PrefPelvisPinned.Value = false;
             _pelvisPinValid = false;
+            // The menu toggle has already flipped on, so the manager's menu is refreshed to show
+            // the pin still off.
+            if (_manager != null) _manager.RefreshMenuValues();
             Notify("Freeze first");
             return;
         }
