@@ -209,7 +209,7 @@ public class PosingTests
     }
 
     // How far the pivot has moved after the clone's hand is pulled 0.6 m past the arm's reach.
-    private static float BodyPull(bool follow, bool rigid, string ret, string maxSpeed, string limit)
+    private static float BodyPull(bool follow, bool rigid, string ret, string maxSpeed, string limit, string accel = "10")
     {
         using var t = new TestHost();
         Host h = Posing.Frozen(t);
@@ -218,6 +218,7 @@ public class PosingTests
         h.Set("Return: Keep / Spring", ret);
         h.Set("Body Max Speed", maxSpeed);
         h.Set("Pull Limit (x height)", limit);
+        h.Set("Body Accel", accel);
         h.Set("Spring Speed", "2");
         Transform pivot = h.Clone.transform.parent;
         Vector3 p0 = pivot.position;
@@ -236,9 +237,42 @@ public class PosingTests
         // Smooth following is held to Body Max Speed: 0.5 m/s for 30 frames is 0.25 m.
         float slow = BodyPull(true, false, "Keep", "0.5", "0.35");
         Assert.True(slow > 0.15f && slow < 0.26f);
+        // Body Accel ramps the speed up, so a low one leaves the body well behind.
+        Assert.True(BodyPull(true, false, "Keep", "2.5", "0.35", "2") < BodyPull(true, false, "Keep", "2.5", "0.35") - 0.1f);
         // In Spring the trail from rest is capped at Pull Limit x height (0.1 x 1.8 m).
         Assert.True(BodyPull(true, false, "Spring", "2.5", "0.1") < 0.185f);
         Assert.True(BodyPull(true, false, "Spring", "2.5", "1") > 0.3f);
+    }
+
+    // How far the clone's hand gets when pulled 0.2 m out past its straight arm.
+    private static float Reach(string stretch)
+    {
+        using var t = new TestHost();
+        Host h = Posing.Frozen(t);
+        h.Set("Hand Stretch", stretch);
+        Transform hand = h.CloneBone(HB.RightHand);
+        float x0 = hand.position.x;
+        Posing.Grip(h, hand.position);
+        Posing.Move(h, new Vector3(-0.2f, 0f, 0f));
+        h.Frames(10);
+        return x0 - hand.position.x;
+    }
+
+    [Fact]
+    public void HandStretchAndShoulderAssistReachPastTheArm()
+    {
+        Assert.True(Reach("1") < 0.005f);
+        Assert.True(Reach("1.3") > 0.05f);
+        using var t = new TestHost();
+        Host h = Posing.Frozen(t);
+        h.Set("Body Follow (body follows the hand)", "on");
+        h.Set("Shoulder Assist", "off");
+        Transform shoulder = h.CloneBone(HB.RightShoulder);
+        Posing.Drag(h, h.CloneBone(HB.RightHand).position, new Vector3(-0.1f, 0.25f, 0f));
+        Assert.True(Quaternion.Angle(Quaternion.identity, shoulder.localRotation) < 0.01f);
+        h.Set("Shoulder Assist", "on");
+        Posing.Drag(h, h.CloneBone(HB.RightHand).position, new Vector3(-0.1f, 0.25f, 0f));
+        Assert.True(Quaternion.Angle(Quaternion.identity, shoulder.localRotation) > 20f);
     }
 
     [Fact]
