@@ -307,9 +307,9 @@ public partial class CloneMod : MelonMod
         {
             if (PrefPelvisPinned != null) PrefPelvisPinned.Value = false;
             _pelvisPinValid = false;
-            // The menu toggle has already flipped on, so the manager's menu is refreshed to show
-            // the pin still off.
-            if (_manager != null) _manager.RefreshMenuValues();
+            // The menu toggle has already flipped on, so the menu is refreshed to show the pin
+            // still off.
+            RefreshMenuValues();
             Notify("Freeze first");
             return;
         }
@@ -381,6 +381,7 @@ public partial class CloneMod : MelonMod
     {
         if (_clone == null || !_frozen) return;
         ClearPelvisPin();
+        RefreshMenuValues();
         if (_ragdolled) UnragdollClone();
         // Live copying needs the same avatar the clone was built from. On a mismatch the clone
         // stays frozen and this returns early.

@@ -33,6 +33,10 @@ public class PelvisPinTests
         Assert.True(PullHand(h) < 0.001f);
         h.Set(Pin, "off");
         Assert.True(PullHand(h) > 0.2f);
+        // Unfreezing drops the pin, and the toggle shows it.
+        h.Set(Pin, "on");
+        h.Press("Unfreeze");
+        Assert.False(((BoolElement)h.Element(Pin)).Value);
     }
 
     [Fact]
