@@ -119,5 +119,4 @@ public class DynamicBone : MonoBehaviour
 // into the bones' collider lists.
 public class DynamicBoneCollider : MonoBehaviour
 {
-    public float m_Radius = 0.05f;
 }

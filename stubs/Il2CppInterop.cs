@@ -29,11 +29,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         {
             return this as T;
         }
-
-        public T Cast<T>() where T : Il2CppObjectBase
-        {
-            return (T)this;
-        }
     }
 }
 

@@ -20,7 +20,7 @@ namespace MelonLoader
 
         private static readonly List<Routine> _running = new List<Routine>();
 
-        // The returned object is the token Stop takes.
+        // The returned object stands for the running routine.
         public static object Start(IEnumerator routine)
         {
             if (routine == null)
@@ -35,15 +35,6 @@ namespace MelonLoader
                 _running.Remove(r);
             }
             return r;
-        }
-
-        public static void Stop(object token)
-        {
-            if (token is Routine r)
-            {
-                r.Stopped = true;
-                _running.Remove(r);
-            }
         }
 
         // For the host: advance every running routine by one frame. Routines started during this

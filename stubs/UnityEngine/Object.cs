@@ -61,11 +61,6 @@ namespace UnityEngine
             obj.OnDestroy();
         }
 
-        public static void DestroyImmediate(Object obj)
-        {
-            Destroy(obj);
-        }
-
         internal virtual void OnDestroy()
         {
             _destroyed = true;
@@ -85,11 +80,6 @@ namespace UnityEngine
             return !(a == b);
         }
 
-        public static implicit operator bool(Object obj)
-        {
-            return obj != null;
-        }
-
         public override bool Equals(object other)
         {
             return other is Object o ? this == o : other == null && _destroyed;
@@ -98,16 +88,6 @@ namespace UnityEngine
         public override int GetHashCode()
         {
             return _id;
-        }
-
-        public override string ToString()
-        {
-            return name + " (" + GetType().Name + ")";
-        }
-
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return (T)CopyOf(original);
         }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
@@ -286,13 +266,6 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component, new()
         {
             var c = new T();
-            Attach(c);
-            return c;
-        }
-
-        public Component AddComponent(Type type)
-        {
-            var c = (Component)Activator.CreateInstance(type);
             Attach(c);
             return c;
         }

@@ -71,8 +71,6 @@ namespace UnityEngine
         // Vectors are kept as passed (not converted by ForceMode) since nothing uses them further.
         public Vector3 AccumulatedForce { get; private set; }
         public Vector3 AccumulatedTorque { get; private set; }
-        public Vector3 LastForce { get; private set; }
-        public Vector3 LastTorque { get; private set; }
 
         public void ClearAccumulated()
         {
@@ -97,7 +95,6 @@ namespace UnityEngine
             {
                 return;
             }
-            LastForce = force;
             AccumulatedForce = AccumulatedForce + force;
         }
 
@@ -114,7 +111,6 @@ namespace UnityEngine
             {
                 return;
             }
-            LastTorque = torque;
             AccumulatedTorque = AccumulatedTorque + torque;
         }
 

@@ -23,8 +23,6 @@ namespace UnityEngine
             set { SetParent(value, true); }
         }
 
-        public Transform root => _parent == null ? this : _parent.root;
-
         public int childCount => _children.Count;
 
         public Transform GetChild(int index)
@@ -59,18 +57,6 @@ namespace UnityEngine
         // skews a scaled child.
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
-        public Vector3 eulerAngles
-        {
-            get { return rotation.eulerAngles; }
-            set { rotation = Quaternion.Euler(value); }
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get { return localRotation.eulerAngles; }
-            set { localRotation = Quaternion.Euler(value); }
-        }
-
         public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 up => rotation * Vector3.up;
@@ -81,11 +67,6 @@ namespace UnityEngine
         {
             this.position = position;
             this.rotation = rotation;
-        }
-
-        public void SetParent(Transform newParent)
-        {
-            SetParent(newParent, true);
         }
 
         public void SetParent(Transform newParent, bool worldPositionStays)
