@@ -20,7 +20,7 @@ public class EyeTests
     public void BothPlayerHeadTurnsBothEyesTowardThePlayersHead()
     {
         using var t = new TestHost();
-        Host h = CloneSteps.SpawnFrozen(t);
+        Host h = Posing.Frozen(t);
         Transform head = h.PlayerPart("head");
         head.position = InFront;
         h.Press("Eyes/Both: Player Head");
@@ -47,7 +47,7 @@ public class EyeTests
     public void EyesTurnNoFurtherThanTheirYawAndPitchLimitsAndRestWhenTheTargetIsBehind()
     {
         using var t = new TestHost();
-        Host h = CloneSteps.SpawnFrozen(t);
+        Host h = Posing.Frozen(t);
         Transform head = h.PlayerPart("head");
         Vector3 eye = h.CloneBone(HumanBodyBones.LeftEye).position;
         h.Press("Eyes/Both: Player Head");
@@ -81,7 +81,7 @@ public class EyeTests
         // The player's arms reach forward, so the clone's hands are in front of it.
         t.Host.PlayerPart("LeftUpperArm").localRotation = Quaternion.Euler(0f, 90f, 0f);
         t.Host.PlayerPart("RightUpperArm").localRotation = Quaternion.Euler(0f, -90f, 0f);
-        Host h = CloneSteps.SpawnFrozen(t);
+        Host h = Posing.Frozen(t);
         Transform playerHand = h.PlayerPart("righthand");
         playerHand.position = InFront;
 
@@ -102,7 +102,7 @@ public class EyeTests
     public void GrippingAnEyeAimsItAtTheHand()
     {
         using var t = new TestHost();
-        Host h = CloneSteps.SpawnFrozen(t);
+        Host h = Posing.Frozen(t);
         Quaternion head = h.CloneBone(HumanBodyBones.Head).localRotation;
         Transform hand = h.PlayerPart("righthand");
 

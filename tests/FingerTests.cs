@@ -27,7 +27,7 @@ public class FingerTests
     public void CaptureCountsDownThenCopiesThePlayersFingersOntoTheFrozenClone()
     {
         using var t = new TestHost();
-        Host h = CloneSteps.SpawnFrozen(t);
+        Host h = Posing.Frozen(t);
         CurlPlayerFingers(h, true);
         CurlPlayerFingers(h, false);
         h.Set("Finger Capture Countdown", "2");

@@ -4,20 +4,10 @@ using MelonLoader;
 using UnityEngine;
 using Xunit;
 
-// Steps the ground, jaw, finger and eye tests share: a frozen clone, and a grip that drags a
-// clone part with the player's right hand.
+// Steps the ground, jaw, finger and eye tests share: a grip that drags a clone part with the
+// player's right hand.
 internal static class CloneSteps
 {
-    public static Host SpawnFrozen(TestHost t)
-    {
-        Host h = t.Host;
-        h.Press("Spawn Clone");
-        h.Frames(5);
-        h.Press("Freeze Now");
-        h.Frames(1);
-        return h;
-    }
-
     public static void Drag(Host h, Vector3 from, Vector3 by, int steps, bool release = true)
     {
         Transform hand = h.PlayerPart("righthand");
@@ -50,7 +40,7 @@ public class GroundTests
     public void FeetToGroundPutsTheLowestFootOfARaisedCloneOnTheFloor()
     {
         using var t = new TestHost();
-        Host h = CloneSteps.SpawnFrozen(t);
+        Host h = Posing.Frozen(t);
         CloneSteps.Drag(h, CloneSteps.Pos(h, HumanBodyBones.Hips), new Vector3(0f, 0.4f, 0f), 20);
         Assert.InRange(LowestFoot(h), 0.35f, 0.4f);
 
@@ -94,7 +84,7 @@ public class GroundTests
     public void LegsGroundLockKeepsTheFeetOnTheGroundWhileThePelvisIsDragged()
     {
         using var t = new TestHost();
-        Host h = CloneSteps.SpawnFrozen(t);
+        Host h = Posing.Frozen(t);
         h.Set("Legs Ground Lock", "on");
         h.Frames(30);
         Vector3 left = CloneSteps.Pos(h, HumanBodyBones.LeftFoot), right = CloneSteps.Pos(h, HumanBodyBones.RightFoot);
@@ -117,7 +107,7 @@ public class GroundTests
         // Arms hanging down, so lowering the body brings the hands within reach of the floor.
         t.Host.PlayerPart("LeftUpperArm").localRotation = Quaternion.Euler(0f, 0f, 90f);
         t.Host.PlayerPart("RightUpperArm").localRotation = Quaternion.Euler(0f, 0f, -90f);
-        Host h = CloneSteps.SpawnFrozen(t);
+        Host h = Posing.Frozen(t);
         Vector3 left = CloneSteps.Pos(h, HumanBodyBones.LeftHand), right = CloneSteps.Pos(h, HumanBodyBones.RightHand);
         h.Set("Arms Ground Lock", "on");
 
@@ -135,7 +125,7 @@ public class GroundTests
     public void GroundPullStrengthSetsHowFastAFootIsPulledDown()
     {
         using var t = new TestHost();
-        Host h = CloneSteps.SpawnFrozen(t);
+        Host h = Posing.Frozen(t);
         CloneSteps.Drag(h, CloneSteps.Pos(h, HumanBodyBones.Hips), new Vector3(0f, -0.3f, 0f), 10);
         h.Set("Ground Pull Strength", "2");
         h.Set("Legs Ground Lock", "on");
@@ -152,7 +142,7 @@ public class GroundTests
     public void ReCaptureGroundAnchorsHoldsTheFeetWhereTheyAreNow()
     {
         using var t = new TestHost();
-        Host h = CloneSteps.SpawnFrozen(t);
+        Host h = Posing.Frozen(t);
         // In Spring mode a release does not re-anchor, so only Re-capture moves the anchors.
         h.Set("Return: Keep / Spring", "Spring");
         h.Set("Legs Ground Lock", "on");

@@ -21,7 +21,7 @@ public class JawTests
     public void OpenJawTurnsTheJawBoneAndSetsTheMouthOpenShape()
     {
         using var t = new TestHost();
-        Host h = CloneSteps.SpawnFrozen(t);
+        Host h = Posing.Frozen(t);
         Quaternion rest = Jaw(h).localRotation;
         Assert.Equal(0f, MouthOpen(h));
 
@@ -45,7 +45,7 @@ public class JawTests
         // The player's mouth is a little open, so the rest weight is not zero.
         var playerFace = t.Host.PlayerPart("Hips").parent.GetComponentInChildren<SkinnedMeshRenderer>();
         playerFace.SetBlendShapeWeight(playerFace.sharedMesh.GetBlendShapeIndex("jawOpen"), 30f);
-        Host h = CloneSteps.SpawnFrozen(t);
+        Host h = Posing.Frozen(t);
         Quaternion rest = Jaw(h).localRotation;
         Assert.Equal(30f, MouthOpen(h));
 
@@ -83,7 +83,7 @@ public class JawTests
     public void GrippingTheChinDragsTheMouthOpen()
     {
         using var t = new TestHost();
-        Host h = CloneSteps.SpawnFrozen(t);
+        Host h = Posing.Frozen(t);
         Quaternion rest = Jaw(h).localRotation;
         // The chin: 10 cm below the head bone and a little in front (the clone faces +z).
         Vector3 chin = h.CloneBone(HumanBodyBones.Head).position + new Vector3(0f, -0.1f, 0.035f);
