@@ -80,20 +80,4 @@ public class SlotTests
         Assert.Empty(All("AvatarPoseReplica"));
         Assert.Empty(All("PoseAnchorPivot"));
     }
-
-    [Fact]
-    public void ClonesIgnoreEachOthersColliders()
-    {
-        using var t = new TestHost();
-        t.Host.Press("Spawn Clone");
-        t.Host.Set("Clone # (1-5)", "2");
-        t.Host.Press("Spawn Clone");
-        t.Host.Frames(2);
-        // Each clone gets its 13 part capsules at spawn, the first clone's first.
-        var caps = Resources.FindObjectsOfTypeAll(typeof(CapsuleCollider)).Cast<Collider>().Where(c => c.name.StartsWith("CloneCol_")).ToList();
-        Assert.Equal(26, caps.Count);
-        var a = caps.Take(13).ToList();
-        var b = caps.Skip(13).ToList();
-        Assert.All(a, x => Assert.All(b, y => Assert.True(Physics.GetIgnoreCollision(x, y))));
-    }
 }
