@@ -1,4 +1,4 @@
-// Stands in for BoneLib's BoneMenu: the page tree under Page.Root and its elements. Each element
+// Stand-in for BoneLib's BoneMenu: the page tree under Page.Root and its elements. Each element
 // keeps its name, colour, range, a writable Value and its callback. Setting Value only changes
 // what the menu shows (the mod does that to refresh it); the host calls Press or Set to act as
 // the user does in the menu, which calls the callback.

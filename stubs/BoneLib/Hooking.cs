@@ -1,4 +1,4 @@
-// Stands in for BoneLib's Hooking level-load event and its LevelInfo. The game is not there to
+// Stand-in for BoneLib's Hooking level-load event and its LevelInfo. The game is not there to
 // load levels, so the host raises the event.
 using System;
 

@@ -1,4 +1,4 @@
-// Stands in for BoneLib's notifications: Notifier.Send prints the notification and keeps it in
+// Stand-in for BoneLib's notifications: Notifier.Send prints the notification and keeps it in
 // Sent, since there is no headset to show the popup.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stands in for MelonLoader's MelonCoroutines. The host calls Tick once per frame. Start runs the
+// Stand-in for MelonLoader's MelonCoroutines. The host calls Tick once per frame. Start runs the
 // routine up to its first yield at once, as Unity's StartCoroutine does, so the mod's
 // "for (i < 3) yield return null" waits three frames (three Ticks) before its work runs.
 // yield return null (or any other value) waits one frame; a yielded IEnumerator is run as a

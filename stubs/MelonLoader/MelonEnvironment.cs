@@ -1,4 +1,4 @@
-// Stands in for MelonLoader.Utils.MelonEnvironment: only the UserData folder, which the host
+// Stand-in for MelonLoader.Utils.MelonEnvironment: only the UserData folder, which the host
 // sets (tests point it at a temporary folder).
 using System.IO;
 

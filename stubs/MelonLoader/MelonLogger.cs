@@ -1,4 +1,4 @@
-// Stands in for MelonLoader's MelonLogger: each call prints one line to the console and keeps it
+// Stand-in for MelonLoader's MelonLogger: each call prints one line to the console and keeps it
 // in Lines, so a run shows the log and tests can read it back.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stands in for MelonLoader's MelonMod base class and the MelonInfo and MelonGame assembly
+// Stand-in for MelonLoader's MelonMod base class and the MelonInfo and MelonGame assembly
 // attributes. The host reads MelonInfo from the mod's assembly, creates SystemType and calls
 // the overrides below the way MelonLoader does each frame.
 using System;

@@ -1,4 +1,4 @@
-// Stands in for MelonLoader's MelonPreferences: categories of typed entries kept in
+// Stand-in for MelonLoader's MelonPreferences: categories of typed entries kept in
 // UserData/MelonPreferences.cfg as TOML (a table per category, a key per entry), written and read
 // back through Tomlet. Entry types are those the mod uses: bool, int, float and enums (by name).
 using System;

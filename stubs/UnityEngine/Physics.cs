@@ -1,4 +1,4 @@
-// Stands in for Unity's physics module: Rigidbody, Collider (sphere, capsule, box),
+// Stand-in for Unity's physics module: Rigidbody, Collider (sphere, capsule, box),
 // ConfigurableJoint with its drive and limit structs, RaycastHit and the Physics queries the mod
 // calls. Nothing is simulated. Bodies and joints keep what is set. ClosestPoint and RaycastAll are
 // computed from each collider's shape and transform.
