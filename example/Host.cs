@@ -36,7 +36,8 @@ public sealed class Host
         MelonEnvironment.UserDataDirectory = userDataDirectory;
         Directory.CreateDirectory(userDataDirectory);
         Rig = PlayerScene.Build();
-        Type modType = typeof(global::CloneMod.CloneMod).Assembly.GetCustomAttribute<MelonInfoAttribute>().SystemType;
+        // MelonLoader loads the mod's assembly and creates the type its MelonInfo names.
+        Type modType = Assembly.Load("CloneMod").GetCustomAttribute<MelonInfoAttribute>().SystemType;
         Mod = (MelonMod)Activator.CreateInstance(modType);
         Mod.OnInitializeMelon();
         Current = ModPage;
