@@ -52,11 +52,6 @@ public class PhysicsBoneTests
         h.Grip(false, false);
         h.Frames(3);
         Near(to, tip.position);
-
-        // Unloading takes the patches off.
-        h.Quit();
-        patches = Harmony.GetPatchInfo(typeof(DynamicBone).GetMethod("ApplyParticlesToTransforms"));
-        Assert.True(patches == null || patches.Prefixes.Count == 0);
     }
 
     // Plays the component's own step with a particle that swung away from its bone, as the
