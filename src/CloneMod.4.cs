@@ -169,10 +169,14 @@ public partial class CloneMod : MelonMod
         // hierarchy is scaled.
         c.localScale = s.lossyScale;
 
+        // While the eyes aim, UpdateEyes owns the eye bones: its smoothing goes on from the eye's
+        // rotation of the frame before, so copying the player's eyes over it would hold them short.
+        bool eyesAim = (EyesMode)PrefEyesMode.Value != EyesMode.Off;
         for (int i = 1; i < _cloneT.Length; i++)
         {
             if (_skip[i]) continue;
             Transform cl = _cloneT[i];
+            if (eyesAim && (cl == _leftEye || cl == _rightEye)) continue;
             if (!_noPos[i]) cl.localPosition = _srcT[i].localPosition;
             cl.localRotation = _srcT[i].localRotation;
         }

@@ -1,4 +1,4 @@
-// J13 Eyes: the Eyes page's targets turn a frozen clone's eyes within their limits; a grip on an
+// J13 Eyes: the Eyes page's targets turn a clone's eyes within their limits; a grip on an
 // eye aims it at the hand.
 using UnityEngine;
 using Xunit;
@@ -41,6 +41,27 @@ public class EyeTests
         h.Press("Eyes/Reset Eyes");
         h.Frames(30);
         foreach (HumanBodyBones eye in BothEyes) Assert.Equal(0f, Quaternion.Angle(Quaternion.identity, h.CloneBone(eye).localRotation), 2);
+    }
+
+    [Fact]
+    public void OnALiveCloneTheEyesReachTheTargetAndCopyThePlayersOnceStopped()
+    {
+        using var t = new TestHost();
+        Host h = t.Host;
+        h.Press("Spawn Clone");
+        h.Frames(3);
+        Transform head = h.PlayerPart("head");
+        head.position = InFront;
+        h.Press("Eyes/Both: Player Head");
+        h.Frames(60);
+        foreach (HumanBodyBones eye in BothEyes) Assert.True(OffTarget(h, eye, head.position) < 0.5f, eye + " misses the head");
+
+        // Off, the live copy gives the clone the player's eyes again.
+        Transform playerEye = h.PlayerPart("LeftEye");
+        playerEye.localRotation = Quaternion.Euler(5f, -10f, 0f);
+        h.Press("Eyes/Stop");
+        h.Frames(30);
+        Assert.Equal(0f, Quaternion.Angle(playerEye.localRotation, h.CloneBone(HumanBodyBones.LeftEye).localRotation), 2);
     }
 
     [Fact]
