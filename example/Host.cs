@@ -125,6 +125,24 @@ public sealed class Host
         return clone != null ? clone.GetComponent<Animator>().GetBoneTransform(bone) : null;
     }
 
+    // A HumanBodyBones name gives the clone's bone; any other name, the transform of that name under
+    // the clone (Tail2).
+    public Transform ClonePart(string name)
+    {
+        if (Enum.TryParse(name, true, out HumanBodyBones hb)) return CloneBone(hb);
+        GameObject clone = Clone;
+        return clone != null ? clone.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name) : null;
+    }
+
+    // The player's face animation, as the game would run it: one blend shape of the avatar's face mesh.
+    public void Face(string shape, float weight)
+    {
+        SkinnedMeshRenderer face = Rig.avatar.GetComponentInChildren<SkinnedMeshRenderer>();
+        int index = face.sharedMesh.GetBlendShapeIndex(shape);
+        if (index < 0) throw new ArgumentException("No blend shape \"" + shape + "\"");
+        face.SetBlendShapeWeight(index, weight);
+    }
+
     public void Grip(bool left, bool held)
     {
         (left ? Player.LeftController : Player.RightController).SetGrip(held);
@@ -143,26 +161,25 @@ public sealed class Host
         return sb.ToString();
     }
 
-    public string ShowClone(IEnumerable<HumanBodyBones> bones)
+    public string ShowClone(IEnumerable<string> parts)
     {
         GameObject clone = Clone;
         if (clone == null) return "no clone\n";
         Transform pivot = clone.transform.parent;
         var sb = new StringBuilder();
         sb.Append("pivot ").Append(pivot.position).Append(" rot ").Append(pivot.rotation.eulerAngles).Append(" scale ").Append(pivot.localScale).Append('\n');
-        foreach (HumanBodyBones hb in bones)
+        foreach (string name in parts)
         {
-            Transform t = CloneBone(hb);
-            if (t != null) sb.Append("  ").Append(hb).Append(" pos ").Append(t.position).Append(" localRot ").Append(t.localRotation.eulerAngles).Append('\n');
+            Transform t = ClonePart(name);
+            if (t != null) sb.Append("  ").Append(name).Append(" pos ").Append(t.position).Append(" localRot ").Append(t.localRotation.eulerAngles).Append('\n');
         }
+        SkinnedMeshRenderer face = clone.GetComponentInChildren<SkinnedMeshRenderer>();
+        for (int i = 0; face != null && i < face.sharedMesh.blendShapeCount; i++)
+            sb.Append("  shape ").Append(face.sharedMesh.GetBlendShapeName(i)).Append(' ').Append(face.GetBlendShapeWeight(i).ToString("0.00", Inv)).Append('\n');
         return sb.ToString();
     }
 
-    private static readonly HumanBodyBones[] ShownBones =
-    {
-        HumanBodyBones.Hips, HumanBodyBones.Head, HumanBodyBones.LeftHand, HumanBodyBones.RightHand,
-        HumanBodyBones.LeftFoot, HumanBodyBones.RightFoot, HumanBodyBones.Jaw, HumanBodyBones.LeftEye, HumanBodyBones.RightEye
-    };
+    private static readonly string[] ShownBones = { "Hips", "Head", "LeftHand", "RightHand", "LeftFoot", "RightFoot", "Jaw", "LeftEye", "RightEye" };
 
     private static Vector3 Vec(string[] a, int i)
     {
@@ -191,11 +208,12 @@ public sealed class Host
                 return "";
             case "move": PlayerPart(args[0]).position += Vec(args, 1); return "";
             case "turn": PlayerPart(args[0]).localRotation *= Quaternion.Euler(Vec(args, 1)); return "";
-            case "reach": PlayerPart(args[0]).position = CloneBone(Enum.Parse<HumanBodyBones>(args[1], true)).position; return "";
+            case "reach": PlayerPart(args[0]).position = ClonePart(args[1]).position; return "";
             case "grip": Grip(args[0] == "left", args[1] == "on"); return "";
+            case "face": Face(args[0], float.Parse(args[1], Inv)); return "";
             case "frames": Frames(int.Parse(args[0], Inv)); return "";
             case "level": Hooking.RaiseLevelLoaded(new LevelInfo(rest)); return "";
-            case "show": return ShowClone(args.Length == 0 ? ShownBones : args.Select(a => Enum.Parse<HumanBodyBones>(a, true)));
+            case "show": return ShowClone(args.Length == 0 ? ShownBones : args);
             case "quit": Quit(); return "";
         }
         throw new ArgumentException("Unknown command \"" + cmd + "\"");
