@@ -25,9 +25,12 @@ public sealed class Host
     public Page Current;
 
     // Statics left by an earlier host in this process are cleared, so a new host starts from the
-    // preferences file as a new game session would.
+    // preferences file as a new game session would, and its log, notifications and beeps are its own.
     public Host(string userDataDirectory)
     {
+        MelonLogger.Lines.Clear();
+        BoneLib.Notifications.Notifier.Sent.Clear();
+        AudioSource.Played.Clear();
         foreach (UnityEngine.Object o in Resources.FindObjectsOfTypeAll(typeof(GameObject))) UnityEngine.Object.Destroy(o);
         Page.ResetRoot();
         MelonPreferences.ResetForHost();

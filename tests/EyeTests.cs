@@ -127,7 +127,8 @@ public class EyeTests
         Quaternion head = h.CloneBone(HumanBodyBones.Head).localRotation;
         Transform hand = h.PlayerPart("righthand");
 
-        CloneSteps.Drag(h, h.CloneBone(HumanBodyBones.LeftEye).position, new Vector3(0.1f, 0.05f, 0.3f), 10, release: false);
+        Posing.Drag(h, h.CloneBone(HumanBodyBones.LeftEye).position, new Vector3(0.1f, 0.05f, 0.3f), 10, release: false);
+        h.Frames(5);
         Assert.True(OffTarget(h, HumanBodyBones.LeftEye, hand.position) < 1f);
         Assert.Equal(0f, Quaternion.Angle(Quaternion.identity, h.CloneBone(HumanBodyBones.RightEye).localRotation), 2);
         Assert.Equal(0f, Quaternion.Angle(head, h.CloneBone(HumanBodyBones.Head).localRotation), 2);

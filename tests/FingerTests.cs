@@ -31,13 +31,12 @@ public class FingerTests
         CurlPlayerFingers(h, true);
         CurlPlayerFingers(h, false);
         h.Set("Finger Capture Countdown", "2");
-        int beeps = AudioSource.Played.Count;
 
         h.Press("Capture LEFT Hand");
         h.Frames(100);
         Assert.True(Mismatch(h, true) > 10f, "captured before the countdown ended");
         h.Frames(25);
-        Assert.Equal(2, AudioSource.Played.Count - beeps);
+        Assert.Equal(2, AudioSource.Played.Count);
         Assert.True(Mismatch(h, true) < 0.01f);
         Assert.True(Mismatch(h, false) > 10f, "the right hand changed too");
         Assert.Contains(MelonLogger.Lines, l => l.Contains("Captured left hand gesture (15 joints)"));
@@ -59,11 +58,10 @@ public class FingerTests
         Host h = t.Host;
         h.Press("Spawn Clone");
         h.Frames(5);
-        int beeps = AudioSource.Played.Count;
         h.Press("Capture LEFT Hand");
         h.Frames(2);
         Assert.Contains(MelonLogger.Lines, l => l.Contains("Freeze the clone before capturing a finger gesture."));
-        Assert.Equal(beeps, AudioSource.Played.Count);
+        Assert.Empty(AudioSource.Played);
 
         h.Press("Freeze Now");
         h.Set("Finger Capture Countdown", "1");

@@ -1,4 +1,3 @@
-using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -13,11 +12,10 @@ public class FreezeTests
         using var t = new TestHost();
         t.Host.Press("Spawn Clone");
         t.Host.Frames(1);
-        int before = AudioSource.Played.Count;
         float start = Time.time;
         t.Host.Press("Freeze (countdown)");
         t.Host.Frames(200);
-        var beeps = AudioSource.Played.Skip(before).ToList();
+        var beeps = AudioSource.Played;
         Assert.Equal(3, beeps.Count);
         Assert.All(beeps, b => Assert.Equal("beep", b.clip));
         // One second apart, to within a frame.
@@ -41,7 +39,6 @@ public class FreezeTests
         t.Host.Press("Spawn Clone");
         t.Host.Set("Misc/Freeze Countdown (sec)", "2");
         t.Host.Set("Misc/Countdown Beeps", "off");
-        int before = AudioSource.Played.Count;
         t.Host.Press("Freeze (countdown)");
         // 1.9 s after the press the clone is still live...
         t.Host.Frames(112);
@@ -53,7 +50,7 @@ public class FreezeTests
         t.Host.Run("turn LeftUpperArm 0 0 -30");
         t.Host.Frames(2);
         Assert.True(Mathf.Abs(ArmAngle(t) - 30f) < 0.1f);
-        Assert.Equal(before, AudioSource.Played.Count);
+        Assert.Empty(AudioSource.Played);
 
         t.Host.Press("Unfreeze");
         t.Host.Frames(1);

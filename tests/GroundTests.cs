@@ -1,28 +1,7 @@
 // J10 Ground: Feet To Ground and the Ground Lock page, driven through the menu and the player's grip.
-using System.Linq;
 using MelonLoader;
 using UnityEngine;
 using Xunit;
-
-// Steps the ground, jaw, finger and eye tests share: a grip that drags a clone part with the
-// player's right hand.
-internal static class CloneSteps
-{
-    public static void Drag(Host h, Vector3 from, Vector3 by, int steps, bool release = true)
-    {
-        Transform hand = h.PlayerPart("righthand");
-        hand.position = from;
-        h.Grip(false, true);
-        h.Frames(2);
-        for (int i = 0; i < steps; i++) { hand.position += by / steps; h.Frames(1); }
-        h.Frames(5);
-        if (!release) return;
-        h.Grip(false, false);
-        h.Frames(2);
-    }
-
-    public static Vector3 Pos(Host h, HumanBodyBones b) => h.CloneBone(b).position;
-}
 
 public class GroundTests
 {
@@ -31,8 +10,8 @@ public class GroundTests
     // The lowest foot surface as the mod measures it: the foot bone less the foot radius, the toe
     // bone less 40% of it.
     private static float LowestFoot(Host h) => Mathf.Min(
-        Mathf.Min(CloneSteps.Pos(h, HumanBodyBones.LeftFoot).y, CloneSteps.Pos(h, HumanBodyBones.RightFoot).y) - FootRadius,
-        Mathf.Min(CloneSteps.Pos(h, HumanBodyBones.LeftToes).y, CloneSteps.Pos(h, HumanBodyBones.RightToes).y) - FootRadius * 0.4f);
+        Mathf.Min(h.CloneBone(HumanBodyBones.LeftFoot).position.y, h.CloneBone(HumanBodyBones.RightFoot).position.y) - FootRadius,
+        Mathf.Min(h.CloneBone(HumanBodyBones.LeftToes).position.y, h.CloneBone(HumanBodyBones.RightToes).position.y) - FootRadius * 0.4f);
 
     private static float Flat(Vector3 v) => new Vector3(v.x, 0f, v.z).magnitude;
 
@@ -41,7 +20,7 @@ public class GroundTests
     {
         using var t = new TestHost();
         Host h = Posing.Frozen(t);
-        CloneSteps.Drag(h, CloneSteps.Pos(h, HumanBodyBones.Hips), new Vector3(0f, 0.4f, 0f), 20);
+        Posing.Drag(h, h.CloneBone(HumanBodyBones.Hips).position, new Vector3(0f, 0.4f, 0f), 20);
         Assert.InRange(LowestFoot(h), 0.35f, 0.4f);
 
         h.Press("Feet To Ground");
@@ -67,7 +46,7 @@ public class GroundTests
         h.Set("Clone Colliders (pose + ragdoll)", "on");
         h.Frames(2);
         // The player's hand under the left foot, and the clone's own capsules, are not ground.
-        Vector3 foot = CloneSteps.Pos(h, HumanBodyBones.LeftFoot);
+        Vector3 foot = h.CloneBone(HumanBodyBones.LeftFoot).position;
         h.PlayerPart("lefthand").position = new Vector3(foot.x, 0.02f, foot.z);
         h.Press("Feet To Ground");
         Assert.Equal(0f, LowestFoot(h), 3);
@@ -87,12 +66,12 @@ public class GroundTests
         Host h = Posing.Frozen(t);
         h.Set("Legs Ground Lock", "on");
         h.Frames(30);
-        Vector3 left = CloneSteps.Pos(h, HumanBodyBones.LeftFoot), right = CloneSteps.Pos(h, HumanBodyBones.RightFoot);
+        Vector3 left = h.CloneBone(HumanBodyBones.LeftFoot).position, right = h.CloneBone(HumanBodyBones.RightFoot).position;
 
-        CloneSteps.Drag(h, CloneSteps.Pos(h, HumanBodyBones.Hips), new Vector3(0.1f, -0.3f, 0f), 20);
+        Posing.Drag(h, h.CloneBone(HumanBodyBones.Hips).position, new Vector3(0.1f, -0.3f, 0f), 20);
         h.Frames(60);
-        Assert.Equal(0.65f, CloneSteps.Pos(h, HumanBodyBones.Hips).y, 2);
-        foreach ((Vector3 was, Vector3 now) in new[] { (left, CloneSteps.Pos(h, HumanBodyBones.LeftFoot)), (right, CloneSteps.Pos(h, HumanBodyBones.RightFoot)) })
+        Assert.Equal(0.65f, h.CloneBone(HumanBodyBones.Hips).position.y, 2);
+        foreach ((Vector3 was, Vector3 now) in new[] { (left, h.CloneBone(HumanBodyBones.LeftFoot).position), (right, h.CloneBone(HumanBodyBones.RightFoot).position) })
         {
             // On the floor (top y = 0) plus the foot radius, under where the foot was anchored.
             Assert.Equal(FootRadius, now.y, 2);
@@ -108,12 +87,12 @@ public class GroundTests
         t.Host.PlayerPart("LeftUpperArm").localRotation = Quaternion.Euler(0f, 0f, 90f);
         t.Host.PlayerPart("RightUpperArm").localRotation = Quaternion.Euler(0f, 0f, -90f);
         Host h = Posing.Frozen(t);
-        Vector3 left = CloneSteps.Pos(h, HumanBodyBones.LeftHand), right = CloneSteps.Pos(h, HumanBodyBones.RightHand);
+        Vector3 left = h.CloneBone(HumanBodyBones.LeftHand).position, right = h.CloneBone(HumanBodyBones.RightHand).position;
         h.Set("Arms Ground Lock", "on");
 
-        CloneSteps.Drag(h, CloneSteps.Pos(h, HumanBodyBones.Hips), new Vector3(0f, -0.9f, 0f), 30);
+        Posing.Drag(h, h.CloneBone(HumanBodyBones.Hips).position, new Vector3(0f, -0.9f, 0f), 30);
         h.Frames(60);
-        foreach ((Vector3 was, Vector3 now) in new[] { (left, CloneSteps.Pos(h, HumanBodyBones.LeftHand)), (right, CloneSteps.Pos(h, HumanBodyBones.RightHand)) })
+        foreach ((Vector3 was, Vector3 now) in new[] { (left, h.CloneBone(HumanBodyBones.LeftHand).position), (right, h.CloneBone(HumanBodyBones.RightHand).position) })
         {
             // Hands rest 2% of the height above the floor.
             Assert.Equal(0.02f * Height, now.y, 2);
@@ -126,14 +105,14 @@ public class GroundTests
     {
         using var t = new TestHost();
         Host h = Posing.Frozen(t);
-        CloneSteps.Drag(h, CloneSteps.Pos(h, HumanBodyBones.Hips), new Vector3(0f, -0.3f, 0f), 10);
+        Posing.Drag(h, h.CloneBone(HumanBodyBones.Hips).position, new Vector3(0f, -0.3f, 0f), 10);
         h.Set("Ground Pull Strength", "2");
         h.Set("Legs Ground Lock", "on");
         h.Frames(6);
-        float slow = FootRadius - CloneSteps.Pos(h, HumanBodyBones.LeftFoot).y;
+        float slow = FootRadius - h.CloneBone(HumanBodyBones.LeftFoot).position.y;
         h.Set("Ground Pull Strength", "25");
         h.Frames(6);
-        float fast = FootRadius - CloneSteps.Pos(h, HumanBodyBones.LeftFoot).y;
+        float fast = FootRadius - h.CloneBone(HumanBodyBones.LeftFoot).position.y;
         Assert.InRange(slow, 0.25f, 0.31f);
         Assert.InRange(fast, 0f, 0.1f);
     }
@@ -149,16 +128,16 @@ public class GroundTests
         h.Frames(10);
         Vector3 forward = new Vector3(0f, 0f, 0.25f);
 
-        CloneSteps.Drag(h, CloneSteps.Pos(h, HumanBodyBones.LeftFoot), forward, 10);
+        Posing.Drag(h, h.CloneBone(HumanBodyBones.LeftFoot).position, forward, 10);
         h.Frames(60);
-        Assert.Equal(0f, CloneSteps.Pos(h, HumanBodyBones.LeftFoot).z, 2);
+        Assert.Equal(0f, h.CloneBone(HumanBodyBones.LeftFoot).position.z, 2);
 
-        CloneSteps.Drag(h, CloneSteps.Pos(h, HumanBodyBones.LeftFoot), forward, 10, release: false);
-        Assert.InRange(CloneSteps.Pos(h, HumanBodyBones.LeftFoot).z, 0.2f, 0.26f);
+        Posing.Drag(h, h.CloneBone(HumanBodyBones.LeftFoot).position, forward, 10, release: false);
+        Assert.InRange(h.CloneBone(HumanBodyBones.LeftFoot).position.z, 0.2f, 0.26f);
         h.Press("Ground Lock/Re-capture Ground Anchors");
         h.Grip(false, false);
         h.Frames(60);
-        Assert.InRange(CloneSteps.Pos(h, HumanBodyBones.LeftFoot).z, 0.2f, 0.26f);
-        Assert.Equal(0f, CloneSteps.Pos(h, HumanBodyBones.RightFoot).z, 2);
+        Assert.InRange(h.CloneBone(HumanBodyBones.LeftFoot).position.z, 0.2f, 0.26f);
+        Assert.Equal(0f, h.CloneBone(HumanBodyBones.RightFoot).position.z, 2);
     }
 }

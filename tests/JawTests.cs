@@ -89,7 +89,7 @@ public class JawTests
         Vector3 chin = h.CloneBone(HumanBodyBones.Head).position + new Vector3(0f, -0.1f, 0.035f);
 
         // Only travel straight down counts: 10% of the height opens it fully.
-        CloneSteps.Drag(h, chin, new Vector3(0f, -0.09f, 0f), 9, release: false);
+        Posing.Drag(h, chin, new Vector3(0f, -0.09f, 0f), 9, release: false);
         Assert.Equal(50f, MouthOpen(h), 1);
         h.PlayerPart("righthand").position += new Vector3(0.04f, 0f, 0.03f);
         h.Frames(2);
@@ -102,7 +102,7 @@ public class JawTests
         h.Frames(30);
         Assert.Equal(50f, MouthOpen(h), 1);
         h.Set("Return: Keep / Spring", "Spring");
-        CloneSteps.Drag(h, chin, new Vector3(0f, -0.045f, 0f), 5, release: false);
+        Posing.Drag(h, chin, new Vector3(0f, -0.045f, 0f), 5, release: false);
         Assert.Equal(75f, MouthOpen(h), 1);
         h.Grip(false, false);
         h.Frames(60);

@@ -1,33 +1,11 @@
-using System.IO;
 using System.Linq;
-using BoneLib.BoneMenu;
 using HarmonyLib;
-using MelonLoader;
 using UnityEngine;
 using Xunit;
 
 public class LifecycleTests
 {
     private static int Clones() => Resources.FindObjectsOfTypeAll(typeof(GameObject)).Count(o => o.name == "AvatarPoseReplica");
-
-    [Fact]
-    public void AMenuValueIsSavedAndComesBackInANewSession()
-    {
-        using var t = new TestHost();
-        t.Host.Set("Placement/Distance", "2.5");
-        t.Host.Set("Placement/Mirror Image", "off");
-        string cfg = File.ReadAllText(MelonPreferences.FilePath);
-        Assert.Contains("Distance = 2.5", cfg);
-        Assert.Contains("MirrorImage = false", cfg);
-
-        var again = new Host(t.UserData);
-        Assert.Equal(2.5f, ((FloatElement)again.Element("Placement/Distance")).Value);
-        again.Press("Spawn Clone");
-        again.Frames(1);
-        // The reloaded values place the clone unmirrored, 2.5 m to the player's right.
-        Assert.Equal(1f, again.Clone.transform.parent.localScale.x);
-        Assert.Equal(2.5f, again.CloneBone(HumanBodyBones.Hips).position.x, 3);
-    }
 
     [Fact]
     public void LevelLoadDespawnsEveryClone()

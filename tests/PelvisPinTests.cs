@@ -27,7 +27,6 @@ public class PelvisPinTests
         using var t = new TestHost();
         Host h = Posing.Frozen(t);
         h.Set("Body Follow (body follows the hand)", "on");
-        Notifier.Sent.Clear();
         h.Set(Pin, "on");
         Assert.Equal("Pelvis pinned", Notifier.Sent.Last().Message);
         Assert.True(PullHand(h) < 0.001f);
@@ -45,7 +44,6 @@ public class PelvisPinTests
         using var t = new TestHost();
         Host h = t.Host;
         var toggle = (BoolElement)h.Element(Pin);
-        Notifier.Sent.Clear();
         h.Set(Pin, "on");
         Assert.Equal("Freeze first", Notifier.Sent.Last().Message);
         Assert.False(toggle.Value);

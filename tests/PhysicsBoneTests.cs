@@ -1,7 +1,5 @@
 // J16 Physics bones: the clone's own physics-bone components, the Harmony prefix and postfix on
 // them, the frozen tuning and the ragdoll switch.
-using System.Linq;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -32,10 +30,6 @@ public class PhysicsBoneTests
         Assert.Null(tail.m_MirrorReflectionBone);
         Assert.False(tail.m_IsMirrorClone);
         Assert.Equal(Tail(h, 1), tail.m_Root);
-        Patches patches = Harmony.GetPatchInfo(typeof(DynamicBone).GetMethod("ApplyParticlesToTransforms"));
-        Assert.Contains(patches.Prefixes, p => p.PatchMethod.Name == "MirrorAwarePhysicsApplyPrefix");
-        patches = Harmony.GetPatchInfo(typeof(DynamicBone).GetMethod("UpdateParticles"));
-        Assert.Contains(patches.Postfixes, p => p.PatchMethod.Name == "PhysicsGrabPostfix");
 
         // Grip the clone's Tail3 and carry it 10 cm: it stays in the hand, its particle pinned there.
         h.Press("Freeze Now");

@@ -1,11 +1,10 @@
 // J5 Posing by hand: a frozen clone's parts follow the player's gripping hand.
-using System.Globalization;
 using UnityEngine;
 using Xunit;
 using HB = UnityEngine.HumanBodyBones;
 
-// Helpers shared by the posing, touch, pelvis pin and undo tests: a frozen clone, and the player's
-// right hand gripping a point and moving a frame at a time.
+// Helpers shared by the tests: a frozen clone, the player's right hand gripping a point and moving
+// a frame at a time, and an open hand pressing into a point.
 public static class Posing
 {
     public static Host Frozen(TestHost t, bool mirror = true)
@@ -44,14 +43,22 @@ public static class Posing
         h.Frames(frames);
     }
 
-    public static void Drag(Host h, Vector3 at, Vector3 delta, int frames = 10)
+    public static void Drag(Host h, Vector3 at, Vector3 delta, int frames = 10, bool release = true)
     {
         Grip(h, at);
         Move(h, delta, frames);
-        Release(h);
+        if (release) Release(h);
     }
 
-    public static string F(float v) => v.ToString(CultureInfo.InvariantCulture);
+    // Sweeps the player's open right hand from 30 cm in front of a point to 3 cm in front of it.
+    public static void PressInto(Host h, Vector3 at)
+    {
+        for (int i = 0; i <= 20; i++)
+        {
+            Hand(h).position = at + new Vector3(0f, 0f, 0.3f - 0.0135f * i);
+            h.Frames(1);
+        }
+    }
 }
 
 public class PosingTests

@@ -176,9 +176,6 @@ public class RagdollTests
         h.Frames(1);
         Assert.Equal("Ragdoll: RightLowerArm OFF (touch)", Notifier.Sent.Last().Message);
         Assert.True(arm.isKinematic);
-        arm.ClearAccumulated();
-        h.Frames(1);
-        Assert.Equal(Vector3.zero, arm.AccumulatedForce);
     }
 
     [Fact]

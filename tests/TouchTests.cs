@@ -5,16 +5,6 @@ using HB = UnityEngine.HumanBodyBones;
 
 public class TouchTests
 {
-    // Sweeps the player's open right hand from 30 cm in front of a point to 3 cm in front of it.
-    private static void PressInto(Host h, Vector3 at)
-    {
-        for (int i = 0; i <= 20; i++)
-        {
-            Posing.Hand(h).position = at + new Vector3(0f, 0f, 0.3f - 0.0135f * i);
-            h.Frames(1);
-        }
-    }
-
     [Fact]
     public void AnOpenHandPushesTheForearmAway()
     {
@@ -22,12 +12,12 @@ public class TouchTests
         Host h = Posing.Frozen(t);
         Transform elbow = h.CloneBone(HB.RightLowerArm), hand = h.CloneBone(HB.RightHand);
         Vector3 forearm = (elbow.position + hand.position) * 0.5f, rest = hand.position;
-        PressInto(h, forearm);
+        Posing.PressInto(h, forearm);
         Assert.Equal(rest, hand.position);
         Posing.Hand(h).position += new Vector3(0f, 0f, 0.5f);
         h.Frames(1);
         h.Set("Touch Pose", "on");
-        PressInto(h, forearm);
+        Posing.PressInto(h, forearm);
         // Pressed from the front (+z), the forearm swings back out of the hand's way.
         Assert.True(hand.position.z < -0.1f);
         Assert.True((forearm - (elbow.position + hand.position) * 0.5f).magnitude > 0.07f);
@@ -40,7 +30,7 @@ public class TouchTests
         Host h = Posing.Frozen(t);
         h.Set("Touch Pose", "on");
         Transform neck = h.CloneBone(HB.Neck), head = h.CloneBone(HB.Head);
-        PressInto(h, head.position + new Vector3(0f, 0.05f, 0f));
+        Posing.PressInto(h, head.position + new Vector3(0f, 0.05f, 0f));
         Assert.True(Quaternion.Angle(Quaternion.identity, neck.localRotation) < 0.01f);
         Assert.True(Quaternion.Angle(Quaternion.identity, head.localRotation) < 0.01f);
         Posing.Hand(h).position += new Vector3(0f, 0f, 0.5f);
@@ -51,7 +41,7 @@ public class TouchTests
         h.Grip(true, true);
         h.Frames(4);
         Quaternion held = upper.localRotation, bend = elbow.localRotation;
-        PressInto(h, (elbow.position + hand.position) * 0.5f);
+        Posing.PressInto(h, (elbow.position + hand.position) * 0.5f);
         Assert.True(Quaternion.Angle(held, upper.localRotation) < 0.01f);
         Assert.True(Quaternion.Angle(bend, elbow.localRotation) < 0.01f);
     }

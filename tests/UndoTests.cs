@@ -98,11 +98,7 @@ public class UndoTests
         Vector3 forearm = (elbow.position + hand.position) * 0.5f;
         Posing.Hand(h).position = forearm + new Vector3(0f, 0f, 5f);
         h.Frames(1);
-        for (int i = 0; i <= 20; i++)
-        {
-            Posing.Hand(h).position = forearm + new Vector3(0f, 0f, 0.3f - 0.0135f * i);
-            h.Frames(1);
-        }
+        Posing.PressInto(h, forearm);
         Assert.False(Same(before, ArmPose(h)));
         Posing.Hand(h).position += new Vector3(0f, 0f, 5f);
         Pressed(h, "Undo");
