@@ -126,16 +126,6 @@ namespace UnityEngine
             return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         }
 
-        public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-        {
-            float sqr = Dot(onNormal, onNormal);
-            if (sqr < Mathf.Epsilon)
-            {
-                return zero;
-            }
-            return onNormal * (Dot(vector, onNormal) / sqr);
-        }
-
         public static Vector3 operator +(Vector3 a, Vector3 b)
         {
             return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
@@ -299,11 +289,6 @@ namespace UnityEngine
             // Half-way trick: (cross, 1 + dot) is twice the wanted rotation's half angle.
             Vector3 c = Vector3.Cross(from, to);
             return Normalize(new Quaternion(c.x, c.y, c.z, 1f + d));
-        }
-
-        public static Quaternion LookRotation(Vector3 forward)
-        {
-            return LookRotation(forward, Vector3.up);
         }
 
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -470,11 +455,6 @@ namespace UnityEngine
             return HashCode.Combine(x, y, z, w);
         }
 
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
-        }
-
         private static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
         {
             double ax = a.x, ay = a.y, az = a.z, aw = a.w;
@@ -636,19 +616,6 @@ namespace UnityEngine
             }
         }
 
-        public static Matrix4x4 identity
-        {
-            get
-            {
-                Matrix4x4 m = new Matrix4x4();
-                m.m00 = 1f;
-                m.m11 = 1f;
-                m.m22 = 1f;
-                m.m33 = 1f;
-                return m;
-            }
-        }
-
         // T * R * S: scale first, then rotate, then move. Scale goes on the columns,
         // so a negative component mirrors that local axis.
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
@@ -750,13 +717,6 @@ namespace UnityEngine
         public Vector4 GetColumn(int index)
         {
             return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-        }
-
-        private float Determinant3x3()
-        {
-            return m00 * (m11 * m22 - m12 * m21)
-                - m01 * (m10 * m22 - m12 * m20)
-                + m02 * (m10 * m21 - m11 * m20);
         }
     }
 
