@@ -50,7 +50,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public T this[int index]
         {
             get { return _items[index]; }
-            set { _items[index] = value; }
         }
 
         public IEnumerator<T> GetEnumerator()

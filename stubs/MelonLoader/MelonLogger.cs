@@ -10,8 +10,8 @@ namespace MelonLoader
         // Every line as printed, oldest first; hosts and tests may clear it.
         public static readonly List<string> Lines = new List<string>();
 
-        // The melon name shown in front of each line; the host may set it from MelonInfo.
-        public static string MelonName { get; set; } = "CloneMod";
+        // The melon name shown in front of each line.
+        public static string MelonName { get; } = "CloneMod";
 
         public static void Msg(string txt)
         {

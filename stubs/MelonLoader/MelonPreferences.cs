@@ -159,7 +159,7 @@ namespace MelonLoader
         }
 
         public T Value { get; set; }
-        public T DefaultValue { get; set; }
+        public T DefaultValue { get; }
 
         public void ResetToDefault()
         {

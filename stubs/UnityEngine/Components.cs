@@ -106,8 +106,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
-
         public Material material { get; set; }
     }
 

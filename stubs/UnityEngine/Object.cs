@@ -219,10 +219,6 @@ namespace UnityEngine
         private readonly List<Component> _components = new List<Component>();
         private bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -337,7 +333,6 @@ namespace UnityEngine
         public override string name
         {
             get { return Owner != null ? Owner.name : base.name; }
-            set { if (Owner != null) Owner.name = value; else base.name = value; }
         }
 
         public T GetComponent<T>()

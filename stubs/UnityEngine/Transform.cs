@@ -20,7 +20,6 @@ namespace UnityEngine
         public Transform parent
         {
             get { return _parent; }
-            set { SetParent(value, true); }
         }
 
         public int childCount => _children.Count;
@@ -60,8 +59,6 @@ namespace UnityEngine
         public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 up => rotation * Vector3.up;
-
-        public Vector3 right => rotation * Vector3.right;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
