@@ -10,31 +10,24 @@ namespace UnityEngine
     public enum ForceMode
     {
         Force = 0,
-        Impulse = 1,
-        VelocityChange = 2,
         Acceleration = 5
     }
 
     public enum CollisionDetectionMode
     {
         Discrete = 0,
-        Continuous = 1,
-        ContinuousDynamic = 2,
         ContinuousSpeculative = 3
     }
 
     public enum RigidbodyInterpolation
     {
         None = 0,
-        Interpolate = 1,
-        Extrapolate = 2
+        Interpolate = 1
     }
 
     public enum QueryTriggerInteraction
     {
-        UseGlobal = 0,
-        Ignore = 1,
-        Collide = 2
+        Ignore = 1
     }
 
     public enum ConfigurableJointMotion
@@ -67,15 +60,13 @@ namespace UnityEngine
         public CollisionDetectionMode collisionDetectionMode { get; set; } = CollisionDetectionMode.Discrete;
         public RigidbodyInterpolation interpolation { get; set; } = RigidbodyInterpolation.None;
 
-        // Nothing integrates forces, so what the mod applies is summed here for a test to read.
-        // Vectors are kept as passed (not converted by ForceMode) since nothing uses them further.
+        // Nothing integrates forces, so the forces the mod applies are summed here for a test to
+        // read. Vectors are kept as passed (not converted by ForceMode) since nothing uses them further.
         public Vector3 AccumulatedForce { get; private set; }
-        public Vector3 AccumulatedTorque { get; private set; }
 
         public void ClearAccumulated()
         {
             AccumulatedForce = new Vector3(0f, 0f, 0f);
-            AccumulatedTorque = new Vector3(0f, 0f, 0f);
         }
 
         // The physics step is not run, so the body is placed at once instead of on the next step.
@@ -107,11 +98,6 @@ namespace UnityEngine
 
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
-            if (!TakesForces())
-            {
-                return;
-            }
-            AccumulatedTorque = AccumulatedTorque + torque;
         }
 
         // Unity documents that forces have no effect on a kinematic body or an inactive object.
@@ -143,11 +129,10 @@ namespace UnityEngine
             return false;
         }
 
-        internal RaycastHit MakeHit(Vector3 origin, Vector3 dir, float t, Vector3 normal)
+        internal RaycastHit MakeHit(Vector3 origin, Vector3 dir, float t)
         {
             RaycastHit hit = new RaycastHit();
             hit.point = origin + dir * t;
-            hit.normal = normal;
             hit.distance = t;
             hit.collider = this;
             return hit;
@@ -230,8 +215,7 @@ namespace UnityEngine
             {
                 return false;
             }
-            Vector3 p = origin + dir * t;
-            hit = MakeHit(origin, dir, t, (p - c).normalized);
+            hit = MakeHit(origin, dir, t);
             return true;
         }
     }
@@ -334,8 +318,7 @@ namespace UnityEngine
             {
                 return false;
             }
-            Vector3 p = origin + dir * best;
-            hit = MakeHit(origin, dir, best, (p - ClosestOnSegment(p, a, b)).normalized);
+            hit = MakeHit(origin, dir, best);
             return true;
         }
     }
@@ -380,8 +363,6 @@ namespace UnityEngine
 
             float tEnter = float.NegativeInfinity;
             float tExit = float.PositiveInfinity;
-            int enterAxis = -1;
-            float enterSign = 0f;
             for (int i = 0; i < 3; i++)
             {
                 if (Mathf.Abs(d[i]) < 1e-12f)
@@ -399,10 +380,6 @@ namespace UnityEngine
                 if (near > tEnter)
                 {
                     tEnter = near;
-                    enterAxis = i;
-                    // Moving up the axis enters through the min face, whose outward normal points
-                    // down the axis.
-                    enterSign = d[i] > 0f ? -1f : 1f;
                 }
                 if (far < tExit)
                 {
@@ -410,30 +387,11 @@ namespace UnityEngine
                 }
             }
             // No entry ahead: the box is missed, behind, or holds the origin.
-            if (enterAxis < 0 || tEnter > tExit || tEnter < 0f || tEnter > maxDistance)
+            if (tEnter > tExit || tEnter < 0f || tEnter > maxDistance)
             {
                 return false;
             }
-
-            // The world normal of a local face is the gradient of that local coordinate, which
-            // stays correct under non-uniform and negative scale.
-            Vector3 gx = transform.InverseTransformPoint(origin + new Vector3(1f, 0f, 0f)) - lo;
-            Vector3 gy = transform.InverseTransformPoint(origin + new Vector3(0f, 1f, 0f)) - lo;
-            Vector3 gz = transform.InverseTransformPoint(origin + new Vector3(0f, 0f, 1f)) - lo;
-            Vector3 n;
-            if (enterAxis == 0)
-            {
-                n = new Vector3(gx.x, gy.x, gz.x);
-            }
-            else if (enterAxis == 1)
-            {
-                n = new Vector3(gx.y, gy.y, gz.y);
-            }
-            else
-            {
-                n = new Vector3(gx.z, gy.z, gz.z);
-            }
-            hit = MakeHit(origin, dir, tEnter, n.normalized * enterSign);
+            hit = MakeHit(origin, dir, tEnter);
             return true;
         }
     }
@@ -441,7 +399,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
     }
@@ -461,7 +418,6 @@ namespace UnityEngine
                 return hits.ToArray();
             }
             Vector3 dir = direction / len;
-            // UseGlobal follows Physics.queriesHitTriggers, which is true by default in Unity.
             bool hitTriggers = queryTriggerInteraction != QueryTriggerInteraction.Ignore;
 
             foreach (Collider col in Object.Alive<Collider>())
@@ -524,8 +480,6 @@ namespace UnityEngine
     public struct SoftJointLimit
     {
         public float limit;
-        public float bounciness;
-        public float contactDistance;
     }
 
     public class Joint : Component
