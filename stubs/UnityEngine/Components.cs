@@ -59,10 +59,7 @@ namespace UnityEngine
 
         public Material(Shader shader)
         {
-            this.shader = shader;
         }
-
-        public Shader shader { get; set; }
 
         public Color color
         {
@@ -137,22 +134,13 @@ namespace UnityEngine
 
     public class AudioClip : Object
     {
-        private float[] _data;
-
-        public int samples { get; private set; }
-
-        public int channels { get; private set; }
-
-        public int frequency { get; private set; }
-
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
+            return new AudioClip { name = name };
         }
 
         public bool SetData(float[] data, int offsetSamples)
         {
-            Array.Copy(data, 0, _data, offsetSamples, Math.Min(data.Length, _data.Length - offsetSamples));
             return true;
         }
     }
@@ -173,8 +161,6 @@ namespace UnityEngine
     {
         public static float deltaTime { get; private set; }
 
-        public static float fixedDeltaTime { get; private set; } = 0.02f;
-
         public static float time { get; private set; }
 
         public static float unscaledTime { get; private set; }
@@ -185,7 +171,6 @@ namespace UnityEngine
         public static void Advance(float dt)
         {
             deltaTime = dt;
-            fixedDeltaTime = dt;
             time += dt;
             unscaledTime += dt;
             frameCount++;

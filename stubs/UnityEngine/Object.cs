@@ -207,11 +207,7 @@ namespace UnityEngine
     public enum PrimitiveType
     {
         Sphere,
-        Capsule,
-        Cylinder,
-        Cube,
-        Plane,
-        Quad
+        Cube
     }
 
     public sealed class GameObject : Object
