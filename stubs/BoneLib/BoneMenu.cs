@@ -1,5 +1,5 @@
 // Stand-in for BoneLib's BoneMenu: the page tree under Page.Root and its elements. Each element
-// keeps its name, colour, range, a writable Value and its callback. Setting Value only changes
+// keeps its name, range, a writable Value and its callback. Setting Value only changes
 // what the menu shows (the mod does that to refresh it); the host calls Press or Set to act as
 // the user does in the menu, which calls the callback.
 using System;
@@ -10,12 +10,11 @@ namespace BoneLib.BoneMenu
 {
     public class Page
     {
-        private static Page _root = new Page("Root", default(Color), null);
+        private static Page _root = new Page("Root", null);
 
-        private Page(string name, Color color, Page parent)
+        private Page(string name, Page parent)
         {
             Name = name;
-            Color = color;
             Parent = parent;
         }
 
@@ -25,7 +24,6 @@ namespace BoneLib.BoneMenu
         }
 
         public string Name { get; }
-        public Color Color { get; }
         public Page Parent { get; }
         public List<Page> Children { get; } = new List<Page>();
 
@@ -35,42 +33,42 @@ namespace BoneLib.BoneMenu
         // For hosts and tests that start over in one process: a new, empty root.
         public static void ResetRoot()
         {
-            _root = new Page("Root", default(Color), null);
+            _root = new Page("Root", null);
         }
 
         public Page CreatePage(string name, Color color)
         {
-            var page = new Page(name, color, this);
+            var page = new Page(name, this);
             Children.Add(page);
-            Elements.Add(new PageLinkElement(name, color, page));
+            Elements.Add(new PageLinkElement(name));
             return page;
         }
 
         public FunctionElement CreateFunction(string name, Color color, Action callback)
         {
-            return Add(new FunctionElement(name, color, callback));
+            return Add(new FunctionElement(name, callback));
         }
 
         public BoolElement CreateBool(string name, Color color, bool startValue, Action<bool> callback)
         {
-            return Add(new BoolElement(name, color, startValue, callback));
+            return Add(new BoolElement(name, startValue, callback));
         }
 
         public FloatElement CreateFloat(string name, Color color, float startValue, float increment,
                                         float minValue, float maxValue, Action<float> callback)
         {
-            return Add(new FloatElement(name, color, startValue, increment, minValue, maxValue, callback));
+            return Add(new FloatElement(name, startValue, increment, minValue, maxValue, callback));
         }
 
         public IntElement CreateInt(string name, Color color, int startValue, int increment,
                                     int minValue, int maxValue, Action<int> callback)
         {
-            return Add(new IntElement(name, color, startValue, increment, minValue, maxValue, callback));
+            return Add(new IntElement(name, startValue, increment, minValue, maxValue, callback));
         }
 
         public EnumElement CreateEnum(string name, Color color, Enum startValue, Action<Enum> callback)
         {
-            return Add(new EnumElement(name, color, startValue, callback));
+            return Add(new EnumElement(name, startValue, callback));
         }
 
         // For the host: the first sub-page with this name, or null.
@@ -96,31 +94,26 @@ namespace BoneLib.BoneMenu
     // would find two if the base class had one too.
     public abstract class Element
     {
-        protected Element(string name, Color color)
+        protected Element(string name)
         {
             ElementName = name;
-            ElementColor = color;
         }
 
         public string ElementName { get; }
-        public Color ElementColor { get; }
     }
 
     public class PageLinkElement : Element
     {
-        public PageLinkElement(string name, Color color, Page target) : base(name, color)
+        public PageLinkElement(string name) : base(name)
         {
-            Target = target;
         }
-
-        public Page Target { get; }
     }
 
     public class FunctionElement : Element
     {
         private readonly Action _callback;
 
-        public FunctionElement(string name, Color color, Action callback) : base(name, color)
+        public FunctionElement(string name, Action callback) : base(name)
         {
             _callback = callback;
         }
@@ -135,7 +128,7 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action<bool> _callback;
 
-        public BoolElement(string name, Color color, bool startValue, Action<bool> callback) : base(name, color)
+        public BoolElement(string name, bool startValue, Action<bool> callback) : base(name)
         {
             Value = startValue;
             _callback = callback;
@@ -159,8 +152,8 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action<float> _callback;
 
-        public FloatElement(string name, Color color, float startValue, float increment,
-                            float minValue, float maxValue, Action<float> callback) : base(name, color)
+        public FloatElement(string name, float startValue, float increment,
+                            float minValue, float maxValue, Action<float> callback) : base(name)
         {
             Value = startValue;
             Increment = increment;
@@ -196,8 +189,8 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action<int> _callback;
 
-        public IntElement(string name, Color color, int startValue, int increment,
-                          int minValue, int maxValue, Action<int> callback) : base(name, color)
+        public IntElement(string name, int startValue, int increment,
+                          int minValue, int maxValue, Action<int> callback) : base(name)
         {
             Value = startValue;
             Increment = increment;
@@ -232,7 +225,7 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action<Enum> _callback;
 
-        public EnumElement(string name, Color color, Enum startValue, Action<Enum> callback) : base(name, color)
+        public EnumElement(string name, Enum startValue, Action<Enum> callback) : base(name)
         {
             Value = startValue;
             _callback = callback;
