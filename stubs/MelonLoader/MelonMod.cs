@@ -35,15 +35,11 @@ namespace MelonLoader
         {
             SystemType = type;
             Name = name;
-            Version = version;
-            Author = author;
         }
 
         // The MelonMod subclass the host creates.
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
     }
 
     // The game filter; null developer and name mean any game.
@@ -52,11 +48,6 @@ namespace MelonLoader
     {
         public MelonGameAttribute(string developer = null, string name = null)
         {
-            Developer = developer;
-            Name = name;
         }
-
-        public string Developer { get; }
-        public string Name { get; }
     }
 }

@@ -30,7 +30,7 @@ namespace MelonLoader
                     return c;
                 }
             }
-            var category = new MelonPreferences_Category(identifier, displayName);
+            var category = new MelonPreferences_Category(identifier);
             _categories.Add(category);
             return category;
         }
@@ -66,14 +66,12 @@ namespace MelonLoader
     {
         private readonly List<MelonPreferences_Entry> _entries = new List<MelonPreferences_Entry>();
 
-        internal MelonPreferences_Category(string identifier, string displayName)
+        internal MelonPreferences_Category(string identifier)
         {
             Identifier = identifier;
-            DisplayName = displayName;
         }
 
         public string Identifier { get; }
-        public string DisplayName { get; }
 
         // A value already saved under this key replaces the default, so settings survive a
         // restart. Registering a known key again gives the same entry.
@@ -90,7 +88,7 @@ namespace MelonLoader
                     throw new InvalidOperationException("Entry " + identifier + " already exists with another type.");
                 }
             }
-            var entry = new MelonPreferences_Entry<T>(identifier, defaultValue, displayName);
+            var entry = new MelonPreferences_Entry<T>(identifier, defaultValue);
             TomlDocument doc = MelonPreferences.ReadDocument();
             if (doc.TryGetValue(Identifier, out TomlValue t) && t is TomlTable table
                 && table.TryGetValue(identifier, out TomlValue saved))
@@ -135,24 +133,20 @@ namespace MelonLoader
     // The untyped part, so a category can hold entries of any type.
     public abstract class MelonPreferences_Entry
     {
-        protected MelonPreferences_Entry(string identifier, string displayName)
+        protected MelonPreferences_Entry(string identifier)
         {
             Identifier = identifier;
-            DisplayName = displayName;
         }
 
         public string Identifier { get; }
-        public string DisplayName { get; }
 
         internal abstract TomlValue ToToml();
-
-        internal abstract bool TryRead(TomlValue value);
     }
 
     public class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
-        internal MelonPreferences_Entry(string identifier, T defaultValue, string displayName)
-            : base(identifier, displayName)
+        internal MelonPreferences_Entry(string identifier, T defaultValue)
+            : base(identifier)
         {
             DefaultValue = defaultValue;
             Value = defaultValue;
@@ -185,7 +179,7 @@ namespace MelonLoader
             throw new NotSupportedException("Preference type " + typeof(T).Name + " is not supported.");
         }
 
-        internal override bool TryRead(TomlValue value)
+        internal bool TryRead(TomlValue value)
         {
             Type type = typeof(T);
             object read = null;
