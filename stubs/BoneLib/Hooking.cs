@@ -6,11 +6,8 @@ namespace BoneLib
 {
     public struct LevelInfo
     {
-        public string title;
-
         public LevelInfo(string title)
         {
-            this.title = title;
         }
     }
 
