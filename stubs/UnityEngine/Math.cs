@@ -190,19 +190,12 @@ namespace UnityEngine
         public float x;
         public float y;
         public float z;
-        public float w;
 
-        public Vector4(float x, float y, float z, float w)
+        public Vector4(float x, float y, float z)
         {
             this.x = x;
             this.y = y;
             this.z = z;
-            this.w = w;
-        }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2}, {3:F2})", x, y, z, w);
         }
     }
 
@@ -716,7 +709,7 @@ namespace UnityEngine
 
         public Vector4 GetColumn(int index)
         {
-            return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
+            return new Vector4(this[0, index], this[1, index], this[2, index]);
         }
     }
 
@@ -878,25 +871,12 @@ namespace UnityEngine
 
     public struct Color
     {
-        public float r;
-        public float g;
-        public float b;
-        public float a;
-
         public Color(float r, float g, float b)
         {
-            this.r = r;
-            this.g = g;
-            this.b = b;
-            this.a = 1f;
         }
 
         public Color(float r, float g, float b, float a)
         {
-            this.r = r;
-            this.g = g;
-            this.b = b;
-            this.a = a;
         }
 
         public static Color red { get { return new Color(1f, 0f, 0f, 1f); } }
@@ -907,10 +887,5 @@ namespace UnityEngine
         public static Color cyan { get { return new Color(0f, 1f, 1f, 1f); } }
         public static Color magenta { get { return new Color(1f, 0f, 1f, 1f); } }
         public static Color gray { get { return new Color(0.5f, 0.5f, 0.5f, 1f); } }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
-        }
     }
 }
