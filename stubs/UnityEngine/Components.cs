@@ -55,26 +55,17 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        private readonly Dictionary<string, Color> _colors = new Dictionary<string, Color>();
-
         public Material(Shader shader)
         {
         }
 
         public Color color
         {
-            get { return GetColor("_Color"); }
             set { SetColor("_Color", value); }
         }
 
         public void SetColor(string property, Color value)
         {
-            _colors[property] = value;
-        }
-
-        public Color GetColor(string property)
-        {
-            return _colors.TryGetValue(property, out Color c) ? c : Color.white;
         }
     }
 
