@@ -34,12 +34,10 @@ namespace MelonLoader
         public MelonInfoAttribute(Type type, string name, string version, string author)
         {
             SystemType = type;
-            Name = name;
         }
 
         // The MelonMod subclass the host creates.
         public Type SystemType { get; }
-        public string Name { get; }
     }
 
     // The game filter; null developer and name mean any game.
