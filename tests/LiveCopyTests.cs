@@ -25,8 +25,7 @@ public class LiveCopyTests
 
         // The player raises the left arm and opens the mouth; the clone's left hand goes up too.
         t.Host.Run("turn LeftUpperArm 0 0 -60");
-        var face = t.Host.Rig.avatar.GetComponentInChildren<SkinnedMeshRenderer>();
-        face.SetBlendShapeWeight(2, 70f);
+        t.Host.Run("face jawOpen 70");
         t.Host.Frames(2);
         Assert.True(t.Host.CloneBone(HumanBodyBones.LeftHand).position.y > 1.8f);
         Assert.Equal(70f, t.Host.Clone.GetComponentInChildren<SkinnedMeshRenderer>().GetBlendShapeWeight(2));
