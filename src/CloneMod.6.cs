@@ -274,16 +274,16 @@ public partial class CloneMod : MelonMod
         // This runs after the weight update, so the fade toward 0 or 1 still happens on a zero-dt
         // frame. Aiming is skipped because the smoothing factor would be zero anyway.
         if (dt < 0.00001f) return;
-        // In aim-once mode, after the first aimed frame the eyes hold where they are until the
-        // mode or follow setting resets _eyeFrozenActive.
+        // In aim-once mode each frame lands on its goal, and once the weight is full the eyes hold
+        // where they are until the mode or follow setting resets _eyeFrozenActive.
         if (m != EyesMode.Off && !PrefEyesFollowAlways.Value && _eyeFrozenActive) return;
         bool en = PrefEyesLeftEnabled.Value, er = PrefEyesRightEnabled.Value;
         if (!en && !er) return;
         Vector3 tl = GetEyeTargetWorld(true), tr = GetEyeTargetWorld(false);
         float convInt = PrefEyesConvergence.Value ? 1f : 0f;
-        if (en) AimEye(_leftEye, tl, _eyeWeight, dt, convInt);
-        if (er) AimEye(_rightEye, tr, _eyeWeight, dt, convInt);
-        if (m != EyesMode.Off && !PrefEyesFollowAlways.Value) _eyeFrozenActive = true;
+        if (en) AimEye(_leftEye, tl, _eyeWeight, dt, convInt, m != EyesMode.Off && !PrefEyesFollowAlways.Value);
+        if (er) AimEye(_rightEye, tr, _eyeWeight, dt, convInt, m != EyesMode.Off && !PrefEyesFollowAlways.Value);
+        if (m != EyesMode.Off && !PrefEyesFollowAlways.Value && _eyeWeight >= 1f) _eyeFrozenActive = true;
     }
     private void ClearEyesEdited()
     {
@@ -304,7 +304,7 @@ public partial class CloneMod : MelonMod
         _eyeWeight = 0f; _eyesLimpActive = false; _eyeFrozenActive = false;
         MelonLogger.Msg("[Clone] Eyes reset to rest.");
     }
-    private void AimEye(Transform eye, Vector3 targetW, float weightIn, float dt, float convergence)
+    private void AimEye(Transform eye, Vector3 targetW, float weightIn, float dt, float convergence, bool once = false)
     {
         if (eye == null || _head == null || _pivot == null) return;
         Transform pv = _pivot.transform;
@@ -372,8 +372,8 @@ public partial class CloneMod : MelonMod
         Quaternion aimed = Quaternion.FromToRotation(rest * eyeFwd, aimDir) * rest;
         Quaternion goal = Quaternion.Slerp(rest, aimed, w);
         // This is frame-rate independent smoothing. At 60 fps dt≈0.0167, so k≈1−e^−0.3≈0.26 of the
-        // remaining gap is closed each frame.
-        float k = 1f - Mathf.Exp(-18f * dt);
+        // remaining gap is closed each frame. Aiming once closes all of it, as the eyes hold next.
+        float k = once ? 1f : 1f - Mathf.Exp(-18f * dt);
         SetRotInPivot(eye, Quaternion.Slerp(RotInPivot(eye), goal, k));
         MarkEdited(eye, true);
     }

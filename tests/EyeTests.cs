@@ -1,5 +1,6 @@
 // J13 Eyes: the Eyes page's targets turn a clone's eyes within their limits; a grip on an
 // eye aims it at the hand.
+using System.IO;
 using UnityEngine;
 using Xunit;
 
@@ -62,6 +63,27 @@ public class EyeTests
         h.Press("Eyes/Stop");
         h.Frames(30);
         Assert.Equal(0f, Quaternion.Angle(playerEye.localRotation, h.CloneBone(HumanBodyBones.LeftEye).localRotation), 2);
+    }
+
+    [Fact]
+    public void AimingOnceFromTheSavedSettingsReachesTheTargetAndThenHolds()
+    {
+        using var t = new TestHost();
+        // Target mode with Follow Always off, as the settings file keeps it.
+        File.WriteAllText(Path.Combine(t.UserData, "MelonPreferences.cfg"), "[CloneMod]\nEyesMode_v96 = 1\nEyesFollowAlways_v96 = false\n");
+        Host h = new Host(t.UserData);
+        Transform head = h.PlayerPart("head");
+        head.position = InFront;
+        h.Press("Spawn Clone");
+        h.Frames(5);
+        h.Press("Freeze Now");
+        h.Frames(60);
+        foreach (HumanBodyBones eye in BothEyes) Assert.True(OffTarget(h, eye, InFront) < 0.5f, eye + " misses the head");
+
+        Vector3 was = Aim(h, HumanBodyBones.LeftEye);
+        head.position += Vector3.down;
+        h.Frames(30);
+        Assert.True(Vector3.Angle(was, Aim(h, HumanBodyBones.LeftEye)) < 0.01f);
     }
 
     [Fact]
