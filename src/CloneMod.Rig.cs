@@ -599,9 +599,8 @@ public partial class CloneMod : MelonMod
         };
         Il2CppArrayBase<MonoBehaviour> srcB = _srcGO.GetComponentsInChildren<MonoBehaviour>(true);
         int logged = 0;
-        // The logged < 1 limit means only the first physics component is logged and normalized.
-        // The remaining components keep their settings.
-        for (int i = 0; i < _dbones.Count && logged < 1; i++)
+        // Only the first physics component is logged; every one is normalized.
+        for (int i = 0; i < _dbones.Count; i++)
         {
             Behaviour cb = _dbones[i];
             if (cb == null || !IsPhysicsBoneComponent(cb)) continue;
@@ -621,7 +620,7 @@ public partial class CloneMod : MelonMod
                 object cv = ReadPhysicsMember(cb, probes[p]);
                 sb2.Append(probes[p]).Append(" src=").Append(sv ?? "?").Append(" clone=").Append(cv ?? "?").Append(" | ");
             }
-            MelonLogger.Msg(sb2.ToString());
+            if (logged < 1) MelonLogger.Msg(sb2.ToString());
             // m_IsPlayerBone lerps solved particles toward source marker
             // transforms in ApplyTransforms, which defeats the bounded
             // core-bone drift clamp.

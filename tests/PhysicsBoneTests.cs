@@ -15,12 +15,14 @@ public class PhysicsBoneTests
     {
         using var t = new TestHost();
         Host h = t.Host;
-        // Mirror links on the player's avatar and on the crate's copy of it.
+        // Mirror links on the player's avatar and on the crate's copy of it, which also carry a
+        // second physics-bone component on the tail's tip.
         foreach (GameObject avatar in new[] { h.Rig.avatar.gameObject, h.Rig.AvatarCrate.Crate.Prefab })
         {
             DynamicBone db = avatar.GetComponent<DynamicBone>();
             db.m_MirrorReflectionBone = db;
             db.m_IsMirrorClone = true;
+            avatar.AddComponent<DynamicBone>().m_Root = avatar.transform.Find("Hips/Tail1/Tail2/Tail3");
         }
         h.Press("Spawn Clone");
         h.Frames(5);
@@ -30,6 +32,8 @@ public class PhysicsBoneTests
         Assert.Null(tail.m_MirrorReflectionBone);
         Assert.False(tail.m_IsMirrorClone);
         Assert.Equal(Tail(h, 1), tail.m_Root);
+        // None of them is drawn back toward the player's bones.
+        Assert.All(h.Clone.GetComponentsInChildren<DynamicBone>(true), db => Assert.False(db.m_IsPlayerBone || db.m_EnableSmoothing));
 
         // Grip the clone's Tail3 and carry it 10 cm: it stays in the hand, its particle pinned there.
         h.Press("Freeze Now");
