@@ -544,7 +544,7 @@ public partial class CloneMod : MelonMod
         if (mag <= resid) return;  // close enough
         // The residual is subtracted along the error direction, so the pivot stops resid short of
         // the full error instead of hunting around it.
-        MovePivotSmooth(err * (1f - resid / mag), dt, gs, false);
+        MovePivotSmooth(err * (1f - resid / mag), dt, gs, allowPinnedPelvis);
     }
 
     // Decelerates any leftover pivot velocity to a stop instead of halting abruptly.
