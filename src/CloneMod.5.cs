@@ -469,10 +469,12 @@ public partial class CloneMod : MelonMod
             _colGrace = false;
             RefreshPlayerIgnore();
         }
+        // Enabled capsules are moved by OnFixedUpdateInternal's MovePosition, so they push bodies
+        // instead of being teleported through them.
         for (int i = 0; i < _parts.Count; i++)
         {
             var p = _parts[i];
-            if (p.go != null)
+            if (p.go != null && !_colOn)
                 p.go.transform.SetPositionAndRotation(p.tp, p.tr);
         }
     }
