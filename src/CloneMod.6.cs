@@ -281,9 +281,10 @@ public partial class CloneMod : MelonMod
         if (!en && !er) return;
         Vector3 tl = GetEyeTargetWorld(true), tr = GetEyeTargetWorld(false);
         float convInt = PrefEyesConvergence.Value ? 1f : 0f;
-        if (en) AimEye(_leftEye, tl, _eyeWeight, dt, convInt, m != EyesMode.Off && !PrefEyesFollowAlways.Value);
-        if (er) AimEye(_rightEye, tr, _eyeWeight, dt, convInt, m != EyesMode.Off && !PrefEyesFollowAlways.Value);
-        if (m != EyesMode.Off && !PrefEyesFollowAlways.Value && _eyeWeight >= 1f) _eyeFrozenActive = true;
+        bool once = m != EyesMode.Off && !PrefEyesFollowAlways.Value;
+        if (en) AimEye(_leftEye, tl, _eyeWeight, dt, convInt, once);
+        if (er) AimEye(_rightEye, tr, _eyeWeight, dt, convInt, once);
+        if (once && _eyeWeight >= 1f) _eyeFrozenActive = true;
     }
     private void ClearEyesEdited()
     {
