@@ -172,7 +172,7 @@ public partial class CloneMod : MelonMod
         Quaternion nC = k >= 0.999f ? desC : Quaternion.Slerp(RotInPivot(h.c), desC, k);
         // ShareTwist runs before the end bone is written, so twist beyond the wrist/neck limit
         // moves to the middle bone rather than being clamped away.
-        if (PrefTwistFix.Value) ShareTwist(h, nC, h.kind == 0 ? 70f : NECK_ROLL);
+        if (PrefTwistFix.Value) ShareTwist(h, nC, h.kind == 0 ? 70f : 45f);
         // The previous local rotation is captured before the write so TrackVel can measure this
         // frame's change.
         Quaternion pc = h.c.localRotation;
@@ -602,7 +602,7 @@ public partial class CloneMod : MelonMod
         Quaternion kq = Quaternion.Slerp(Quaternion.identity, dq, k);
         Quaternion pr = sh.localRotation;
         SetRotInPivot(sh, kq * RotInPivot(sh));
-        bool clip = ClampToLimit(sh, 35f);
+        bool clip = ClampToLimit(sh, SHOULDER_LIMIT);
         TrackVel(sh, pr, dt); MarkEdited(sh, true);
         // Shoulder travel counts as finished when it clamps at 35° or the remaining rotation is
         // under 0.3°, and spine lean then takes over.
@@ -684,7 +684,7 @@ public partial class CloneMod : MelonMod
         Quaternion desiredNeck = partialSwing * g.neckStartPv;
         // The neck is clamped to its anatomical ranges before smoothing, so the Slerp only ever
         // heads toward a legal pose.
-        desiredNeck = ClampAnat(neck, desiredNeck, NECK_DOWN, NECK_UP, 50f, NECK_ROLL);
+        desiredNeck = ClampAnat(neck, desiredNeck, NECK_DOWN, NECK_UP, NECK_YAW, NECK_ROLL);
 
         Quaternion pn = neck.localRotation;
         Quaternion nextNeck = speedK >= 0.999f
@@ -704,7 +704,7 @@ public partial class CloneMod : MelonMod
             desiredHead = dL * desiredHead;
         }
 
-        desiredHead = ClampAnat(head, desiredHead, 35f, HEAD_UP, HEAD_YAW, 50f);
+        desiredHead = ClampAnat(head, desiredHead, HEAD_DOWN, HEAD_UP, HEAD_YAW, HEAD_ROLL);
 
         Quaternion ph = head.localRotation;
         Quaternion nextHead = speedK >= 0.999f

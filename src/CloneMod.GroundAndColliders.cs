@@ -372,7 +372,7 @@ public partial class CloneMod : MelonMod
         if (pelChest != null && chestEnd != null && chestEnd != pelChest)
             AddPart("Chest", pelChest, chestEnd, _rChest, 0f, false);
         AddPart("Head", Bone(HumanBodyBones.Head), null, _rHead,
-            RAG_TOUCH_MARGIN * k, true);
+            0.06f * k, true);
         AddPart("LUpperArm", Bone(HumanBodyBones.LeftUpperArm),
             Bone(HumanBodyBones.LeftLowerArm), _rUA, 0f, false);
         AddPart("LLowerArm", Bone(HumanBodyBones.LeftLowerArm),

@@ -83,10 +83,10 @@ public partial class CloneMod : MelonMod
         {
             // In whole-spine mode a single handle rotates from Spine toward the highest of Neck,
             // UpperChest or Chest.
-            AddRot(spN, upperChain, NECK_ROLL, 0.10f * H, 0f, 2);
+            AddRot(spN, upperChain, 45f, 0.10f * H, 0f, 2);
         }
-        AddRot(shL, uaL, 35f, 0.045f * H, 0.03f * H, 3);
-        AddRot(shR, uaR, 35f, 0.045f * H, 0.03f * H, 3);
+        AddRot(shL, uaL, SHOULDER_LIMIT, 0.045f * H, 0.03f * H, 3);
+        AddRot(shR, uaR, SHOULDER_LIMIT, 0.045f * H, 0.03f * H, 3);
         AddRot(uaL, laL, 130f, 0.035f * H, 0f, 4);
         AddRot(uaR, laR, 130f, 0.035f * H, 0f, 4);
         AddRot(ulL, llL, 95f, 0.05f * H, 0f, 4);
@@ -355,9 +355,9 @@ public partial class CloneMod : MelonMod
         float pitch = Mathf.Asin(Mathf.Clamp(dUp, -1f, 1f)) * Mathf.Rad2Deg;
         float off = Vector3.Angle(dir, fwd);
         // The weight fades smoothly to zero as the target moves behind the head. At BehindCutoff
-        // degrees off forward it is still full, and at BehindCutoff + LEAN_TOTAL it is zero. So
+        // degrees off forward it is still full, and at BehindCutoff + 40 it is zero. So
         // the eyes return to rest instead of snapping around.
-        float w = weightIn * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(PrefEyesBehindCutoff.Value, PrefEyesBehindCutoff.Value + LEAN_TOTAL, off)));
+        float w = weightIn * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(PrefEyesBehindCutoff.Value, PrefEyesBehindCutoff.Value + 40f, off)));
         yaw = Mathf.Clamp(yaw, -PrefEyesYawLimit.Value, PrefEyesYawLimit.Value);
         pitch = Mathf.Clamp(pitch, -PrefEyesPitchDown.Value, PrefEyesPitchUp.Value);
         // Yaw and pitch are clamped separately and then rebuilt from the head frame, so the aim

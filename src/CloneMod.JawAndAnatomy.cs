@@ -190,7 +190,7 @@ namespace CloneMod
                     _jawRestCaptured = true;
                     _jawRestSynced = false;
                     RecomputeJawHinge();
-                    AddRot(h, ch, NECK_UP, 0.035f * _height, 0.015f * _height, 5);
+                    AddRot(h, ch, 42f, 0.035f * _height, 0.015f * _height, 5);
                     // A bone jaw still gets a blend-shape handle, so meshes that open the mouth by
                     // shape move as well.
                     AddJawBlendShapeHandle();

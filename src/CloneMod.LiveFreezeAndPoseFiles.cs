@@ -225,7 +225,7 @@ public partial class CloneMod : MelonMod
                 // once the skip set has been stable for two frames.
                 bool needsStartupWarm = Time.frameCount - _spawnFrame < 180;
                 bool sampleStable = _physSkipStableFrames >= 2;
-                bool restoreSample = needsStartupWarm && Time.frameCount % MAX_HISTORY == 0 && !sampleStable;
+                bool restoreSample = needsStartupWarm && Time.frameCount % 10 == 0 && !sampleStable;
                 if (restoreSample)
                 {
                     MarkPhysicsParticleTransformsSkipped();

@@ -14,7 +14,7 @@ public partial class CloneMod : MelonMod
               cyan = Color.cyan, lilac = new Color(0.45f, 0.65f, 1f), mauve = new Color(0.9f, 0.6f, 1f),
               zcyan = new Color(0.4f, 0.9f, 1f), mint = new Color(0.5f, 0.9f, 0.6f), gray = Color.gray;
         var root = Page.Root.CreatePage("CloneMod v10", Color.white);
-        var cloneSlot = root.CreateInt("Clone # (1-5)", Color.cyan, 1, 1, 1, 5, SetActiveSlot);
+        var cloneSlot = root.CreateInt("Clone # (1-5)", Color.cyan, 1, 1, 1, MAX_CLONES, SetActiveSlot);
         // The getter shows the selected slot counting from 1, while _active counts from 0.
         _menuEls.Add((cloneSlot, () => (object)(_active + 1)));
         root.CreateFunction("Spawn Clone", Color.green, Spawn);
@@ -52,12 +52,11 @@ public partial class CloneMod : MelonMod
         var grab = root.CreatePage("Grab Tuning", magenta);
         AddFloat(grab, "Grab Reach", magenta, PrefReach, 0.02f, 0.02f, 0.3f);
         AddFloat(grab, "Grab Strength", magenta, PrefGrabStrength, 0.25f, 0.25f, 5f);
-        // The top of this range is the LEAN_TOTAL constant.
-        AddFloat(grab, "Hand Follow Speed", magenta, PrefHandSpeed, 2f, 5f, LEAN_TOTAL);
+        AddFloat(grab, "Hand Follow Speed", magenta, PrefHandSpeed, 2f, 5f, 40f);
         AddFloat(grab, "Hand Stretch", magenta, PrefHandStretch, 0.05f, 1f, 1.6f);
         AddFloat(grab, "Pull Limit (x height)", magenta, PrefStretchLimit, 0.05f, 0.1f, 1.5f);
         AddFloat(grab, "Body Max Speed", magenta, PrefMaxSpeed, 0.25f, 0.5f, 8f);
-        AddFloat(grab, "Body Accel", magenta, PrefMaxAccel, 1f, 2f, LEAN_TOTAL);
+        AddFloat(grab, "Body Accel", magenta, PrefMaxAccel, 1f, 2f, 40f);
 
         // Pose save/load slots
         var store = root.CreatePage("Poses (save/load)", cyan);
@@ -95,8 +94,7 @@ public partial class CloneMod : MelonMod
         jaw.CreateFunction("Close Jaw", yellow, () => RunActive(w => w.CloseJaw()));
         jaw.CreateFunction("Toggle Jaw", yellow, () => RunActive(w => w.ToggleJaw()));
         jaw.CreateFunction("Resume Avatar Jaw", Color.white, () => RunActive(w => w.ResumeAvatarJaw()));
-        // The top of this range is the RAG_GRAB_SPEED constant.
-        AddFloat(jaw, "Finger Capture Countdown", yellow, PrefFingerGestureDelay, 1f, 1f, RAG_GRAB_SPEED);
+        AddFloat(jaw, "Finger Capture Countdown", yellow, PrefFingerGestureDelay, 1f, 1f, 10f);
         jaw.CreateFunction("Capture LEFT Hand", yellow,
             () => RunActive(w => w.StartFingerGestureCountdown(left: true)));
         jaw.CreateFunction("Capture RIGHT Hand", yellow,
@@ -332,8 +330,8 @@ public partial class CloneMod : MelonMod
         int mapped = CountMappedFingerBones(fingers);
         // Checked now so the user does not sit through a countdown that would capture nothing.
         if (mapped == 0) { MelonLogger.Warning("[Clone] No mapped finger bones."); return; }
-        // The delay is kept between 1 and MAX_HISTORY seconds, whatever the slider is set to.
-        int delay = Mathf.Clamp(Mathf.RoundToInt(PrefFingerGestureDelay.Value), 1, MAX_HISTORY);
+        // The delay is kept between 1 and 10 seconds, whatever the slider is set to.
+        int delay = Mathf.Clamp(Mathf.RoundToInt(PrefFingerGestureDelay.Value), 1, 10);
         _cdAction = () => CaptureFingerGesture(left);
         _cdLeft = delay;
         _cdBeeps = PrefBeeps.Value;

@@ -65,7 +65,7 @@ public partial class CloneMod : MelonMod
             float drag = Vector3.Dot(hand.position - g.handStartPosition, down.normalized);
             // The floor keeps range from collapsing on a tiny body. With _height 1.7 the range is
             // 0.17, so a 0.017 drag moves the weight by 10 points.
-            float range = Mathf.Max(RAG_TOUCH_MARGIN, _height * 0.1f);
+            float range = Mathf.Max(0.06f, _height * 0.1f);
             // Blend shape weights are clamped to the 0..100 range.
             float w = Mathf.Clamp(g.jawBlendStartWeight + drag / range * 100f, 0f, 100f);
             limb.jawBlendRenderer.SetBlendShapeWeight(limb.jawBlendIndex, w);
@@ -477,7 +477,7 @@ public partial class CloneMod : MelonMod
                             : (limb.type == 3 ? limb.a.position : limb.c.position);
                         // Smooth mode drops a grab once the hand is 2 units from the limb, so a
                         // lagging limb cannot be dragged indefinitely.
-                        if (Vector3.Distance(hand.position, limbPos) > 2f)
+                        if (Vector3.Distance(hand.position, limbPos) > ATTACH_DROP_DIST)
                         {
                             DetachGrab(g, true);
                             continue;
@@ -552,7 +552,7 @@ public partial class CloneMod : MelonMod
         switch (hb)
         {
             case HumanBodyBones.Hips:          rad = 0.070f; mass = 12f;  break;
-            case HumanBodyBones.Spine:         rad = RAG_TOUCH_MARGIN; mass = 8f;   break;
+            case HumanBodyBones.Spine:         rad = 0.060f; mass = 8f;   break;
             case HumanBodyBones.Chest:         rad = 0.075f; mass = 12f;  break;
             case HumanBodyBones.UpperChest:    rad = 0.070f; mass = 6f;   break;
             case HumanBodyBones.Neck:          rad = 0.025f; mass = 1.5f; break;
@@ -581,19 +581,19 @@ public partial class CloneMod : MelonMod
         xLow = -30f; xHigh = 30f; yLim = 30f; zLim = 30f;
         switch (hb)
         {
-            case HumanBodyBones.Spine:         xLow = -20f; xHigh = LEAN_TOTAL; yLim = 25f;  zLim = 20f;  break;
+            case HumanBodyBones.Spine:         xLow = -20f; xHigh = 40f;  yLim = 25f;  zLim = 20f;  break;
             case HumanBodyBones.Chest:         xLow = -15f; xHigh = 30f;  yLim = 20f;  zLim = 15f;  break;
             case HumanBodyBones.UpperChest:    xLow = -10f; xHigh = 20f;  yLim = 15f;  zLim = 12f;  break;
-            case HumanBodyBones.Neck:          xLow = -35f; xHigh = LEAN_TOTAL; yLim = LEAN_TOTAL;  zLim = 25f;  break;
-            case HumanBodyBones.Head:          xLow = -40f; xHigh = NECK_ROLL;  yLim = 50f;  zLim = 25f;  break;
+            case HumanBodyBones.Neck:          xLow = -35f; xHigh = 40f;  yLim = 40f;  zLim = 25f;  break;
+            case HumanBodyBones.Head:          xLow = -40f; xHigh = 45f;  yLim = 50f;  zLim = 25f;  break;
             case HumanBodyBones.LeftUpperArm:
-            case HumanBodyBones.RightUpperArm: xLow = -160f; xHigh = HEAD_UP; yLim = 80f; zLim = 100f; break;
+            case HumanBodyBones.RightUpperArm: xLow = -160f; xHigh = 60f; yLim = 80f; zLim = 100f; break;
             case HumanBodyBones.LeftHand:
             case HumanBodyBones.RightHand:     xLow = -70f;  xHigh = 70f;  yLim = 20f;  zLim = 25f;  break;
             case HumanBodyBones.LeftUpperLeg:
-            case HumanBodyBones.RightUpperLeg: xLow = -120f; xHigh = 30f; yLim = LEAN_TOTAL; zLim = LEAN_TOTAL; break;
+            case HumanBodyBones.RightUpperLeg: xLow = -120f; xHigh = 30f; yLim = 40f; zLim = 40f; break;
             case HumanBodyBones.LeftFoot:
-            case HumanBodyBones.RightFoot:     xLow = -45f;  xHigh = LEAN_TOTAL; yLim = 15f; zLim = 15f; break;
+            case HumanBodyBones.RightFoot:     xLow = -45f;  xHigh = 40f; yLim = 15f; zLim = 15f; break;
             case HumanBodyBones.LeftLowerLeg:
             case HumanBodyBones.RightLowerLeg:
             case HumanBodyBones.LeftShoulder:

@@ -614,7 +614,7 @@ public partial class CloneMod : MelonMod
 
             // A grab is dropped when the hand ends up more than 2 m from the segment, so a stuck
             // joint cannot tether the hand.
-            if (g.attached && g.ragBone != null && g.ragBone.px != null && Vector3.Distance(hand.position, g.ragBone.px.position) > 2f)
+            if (g.attached && g.ragBone != null && g.ragBone.px != null && Vector3.Distance(hand.position, g.ragBone.px.position) > ATTACH_DROP_DIST)
                 DetachRagGrab(g);
         }
     }

@@ -102,7 +102,7 @@ public partial class CloneMod : MelonMod
         w._slotIndex = _active;
         w.CopyClonePrefsFrom(this);
         if (w.PrefAngle != null)
-            w.PrefAngle.Value = _active == 0 ? PrefAngle.Value : 90f + _active * NECK_ROLL;
+            w.PrefAngle.Value = _active == 0 ? PrefAngle.Value : 90f + _active * 45f;
         if (w.PrefDist != null)
             w.PrefDist.Value = PrefDist.Value;
         // The slot is reserved before SpawnInternal runs, because the asset load may finish on a

@@ -316,7 +316,7 @@ namespace CloneMod
                         if (dist >= RAG_TOUCH_MARGIN || dist < 0.0001f) continue;
                         // The push falls off linearly, from 35 at contact to 0 at the margin; the
                         // Acceleration mode ignores bone mass.
-                        rb.rb.AddForceAtPosition((dlt / dist) * (35f * (1f - dist / RAG_TOUCH_MARGIN)), cp, ForceMode.Acceleration);
+                        rb.rb.AddForceAtPosition((dlt / dist) * (RAG_TOUCH_ACCEL * (1f - dist / RAG_TOUCH_MARGIN)), cp, ForceMode.Acceleration);
                     }
                 }
             }

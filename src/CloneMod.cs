@@ -72,9 +72,9 @@ public partial class CloneMod : MelonMod
         PrefHandStretch = CreateClonePref("HandStretch_v83", 1f, "Hand Stretch");
         PrefGroundLegs = CreateClonePref("GroundLegs_v9", false, "Legs Ground Lock");
         PrefGroundArms = CreateClonePref("GroundArms_v9", false, "Arms Ground Lock");
-        PrefGroundStrength = CreateClonePref("GroundStrength_v9", RAG_GRAB_SPEED, "Ground Pull Strength");
+        PrefGroundStrength = CreateClonePref("GroundStrength_v9", 10f, "Ground Pull Strength");
         PrefMaxSpeed = CreateClonePref("BodyMaxSpeed_v9", 2.5f, "Body Max Speed");
-        PrefMaxAccel = CreateClonePref("BodyAccel_v9", RAG_GRAB_SPEED, "Body Accel");
+        PrefMaxAccel = CreateClonePref("BodyAccel_v9", 10f, "Body Accel");
         PrefStretchLimit = CreateClonePref("PullLimit_v9", 0.35f, "Pull Limit (x height)");
         PrefLoadPlacement = CreateClonePref("PoseLoadPlacement_v9", false, "Pose Load Placement");
         PrefLoadFreeze = CreateClonePref("PoseLoadFreeze_v91", true, "Auto-Freeze On Load");
