@@ -263,8 +263,8 @@ public partial class CloneMod : MelonMod
 
             Vector3 hp, tip; HandleSeg(h, out hp, out tip);
             Vector3 cp = ClosestOnSeg(handPos, hp, tip);
-            Vector3 smash = cp - handPos;  // direction from hand toward closest seg point
-            float d = smash.magnitude;
+            Vector3 toSeg = cp - handPos;  // direction from hand toward closest seg point
+            float d = toSeg.magnitude;
 
             float thr = h.rad + margin;
             // Only handles within radius plus margin are pushed. The tiny-distance cutoff avoids
@@ -273,7 +273,7 @@ public partial class CloneMod : MelonMod
 
             // The push covers 85% of the penetration depth per frame, so contact settles without
             // overshooting out of range.
-            Vector3 wPush = smash / d * ((thr - d) * 0.85f);
+            Vector3 wPush = toSeg / d * ((thr - d) * 0.85f);
 
             if (h.type == 0)
             {
@@ -447,8 +447,8 @@ public partial class CloneMod : MelonMod
             if (h.type == 4 && PrefReturn.Value == ReturnMode.Keep) h.jawBlendEdited = false;
             if (h.type == 3)
             {
-                int iDisc = h.a != null ? h.a.GetInstanceID() : 0;
-                if (iDisc != 0) _physGrabOverrideActive[iDisc] = false;
+                int id = h.a != null ? h.a.GetInstanceID() : 0;
+                if (id != 0) _physGrabOverrideActive[id] = false;
             }
             if (h.type == 2 && PelvisPinActive && PrefRepinOnRelease.Value) CapturePelvisPin();
 

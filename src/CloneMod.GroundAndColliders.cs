@@ -234,8 +234,8 @@ public partial class CloneMod : MelonMod
         PushEditSnapshot();
         var fl = Bone(HumanBodyBones.LeftFoot);
         var fr = Bone(HumanBodyBones.RightFoot);
-        var al = Bone(HumanBodyBones.LeftToes);
-        var ar = Bone(HumanBodyBones.RightToes);
+        var tl = Bone(HumanBodyBones.LeftToes);
+        var tr = Bone(HumanBodyBones.RightToes);
         Vector3 sample = fl != null ? fl.position
             : fr != null ? fr.position : _pivot.transform.position;
         float gy;
@@ -245,8 +245,8 @@ public partial class CloneMod : MelonMod
         if (fl != null) lo = Mathf.Min(lo, fl.position.y - _rFoot);
         if (fr != null) lo = Mathf.Min(lo, fr.position.y - _rFoot);
         // Toe bones count with 40% of the foot radius, since they sit thinner than the ankle.
-        if (al != null) lo = Mathf.Min(lo, al.position.y - _rFoot * 0.4f);
-        if (ar != null) lo = Mathf.Min(lo, ar.position.y - _rFoot * 0.4f);
+        if (tl != null) lo = Mathf.Min(lo, tl.position.y - _rFoot * 0.4f);
+        if (tr != null) lo = Mathf.Min(lo, tr.position.y - _rFoot * 0.4f);
         // Without foot or toe bones there is nothing to measure, so it returns before moving
         // anything.
         if (lo == float.MaxValue) return;
@@ -307,12 +307,12 @@ public partial class CloneMod : MelonMod
 
         var lUp = Bone(HumanBodyBones.LeftUpperLeg);
         var rUp = Bone(HumanBodyBones.RightUpperLeg);
-        var lShul = Bone(HumanBodyBones.LeftUpperArm);
-        var rShl = Bone(HumanBodyBones.RightUpperArm);
+        var lArm = Bone(HumanBodyBones.LeftUpperArm);
+        var rArm = Bone(HumanBodyBones.RightUpperArm);
         float pelvisW = (lUp != null && rUp != null)
             ? (lUp.position - rUp.position).magnitude : 0.2f * k;
-        float chestW = (lShul != null && rShl != null)
-            ? (lShul.position - rShl.position).magnitude : 0.2f * k;
+        float chestW = (lArm != null && rArm != null)
+            ? (lArm.position - rArm.position).magnitude : 0.2f * k;
         // Pelvis radius is 65% of the hip-joint spacing, clamped to 5%–10% of the height. Example:
         // a spacing of 0.2 at height 1.8 gives 0.13, which is clamped to 0.18*… 0.18 max, so 0.13
         // stands.
@@ -425,10 +425,10 @@ public partial class CloneMod : MelonMod
         }
         else
         {
-            Vector3 out_ = p.a.parent != null
+            Vector3 outward = p.a.parent != null
                 ? (p1 - p.a.parent.position) : Vector3.up;
-            if (out_.sqrMagnitude < 1e-8f) out_ = Vector3.up;
-            p2 = p1 + out_.normalized * p.ext;
+            if (outward.sqrMagnitude < 1e-8f) outward = Vector3.up;
+            p2 = p1 + outward.normalized * p.ext;
         }
         Vector3 seg = p2 - p1;
         float len = seg.magnitude;

@@ -277,12 +277,12 @@ public partial class CloneMod : MelonMod
         // In aim-once mode each frame lands on its goal, and once the weight is full the eyes hold
         // where they are until the mode or follow setting resets _eyeFrozenActive.
         if (m != EyesMode.Off && !PrefEyesFollowAlways.Value && _eyeFrozenActive) return;
-        bool en = PrefEyesLeftEnabled.Value, er = PrefEyesRightEnabled.Value;
-        if (!en && !er) return;
+        bool el = PrefEyesLeftEnabled.Value, er = PrefEyesRightEnabled.Value;
+        if (!el && !er) return;
         Vector3 tl = GetEyeTargetWorld(true), tr = GetEyeTargetWorld(false);
         float convInt = PrefEyesConvergence.Value ? 1f : 0f;
         bool once = m != EyesMode.Off && !PrefEyesFollowAlways.Value;
-        if (en) AimEye(_leftEye, tl, _eyeWeight, dt, convInt, once);
+        if (el) AimEye(_leftEye, tl, _eyeWeight, dt, convInt, once);
         if (er) AimEye(_rightEye, tr, _eyeWeight, dt, convInt, once);
         if (once && _eyeWeight >= 1f) _eyeFrozenActive = true;
     }

@@ -90,7 +90,7 @@ namespace CloneMod
             if (!_jawCommandActive || _clone == null) return;
             // Open uses the preferred angle clamped to ±90°; closed is 0°, meaning the captured
             // rest rotation.
-            float jawClosed = _jawCommandOpen
+            float jawAngle = _jawCommandOpen
                 ? Mathf.Clamp(PrefJawAngle.Value, -90f, 90f)
                 : 0f;
             if (_jawBone != null && _jawRestCaptured)
@@ -98,7 +98,7 @@ namespace CloneMod
                 // The hinge rotation is applied on top of the rest rotation in parent space, so
                 // repeated calls do not accumulate.
                 _jawBone.localRotation =
-                    Quaternion.AngleAxis(jawClosed, _jawHingeLocal) * _jawRestLocalRotation;
+                    Quaternion.AngleAxis(jawAngle, _jawHingeLocal) * _jawRestLocalRotation;
                 int bone;
                 if (_idx != null && _idx.TryGetValue(_jawBone.GetInstanceID(), out bone)
                     && bone >= 0 && bone < _edited.Length)
@@ -111,7 +111,7 @@ namespace CloneMod
                 }
             }
             float blend = _jawCommandOpen
-                ? Mathf.Clamp01(Mathf.Abs(jawClosed) / 45f) * 100f
+                ? Mathf.Clamp01(Mathf.Abs(jawAngle) / 45f) * 100f
                 : _jawRestBlendWeight;
             for (int i = 0; i < _handles.Count; i++)
             {
@@ -230,8 +230,8 @@ namespace CloneMod
                     }
                 }
             }
-            Transform sembalance = Bone(HumanBodyBones.Head);
-            if (bestR == null || bestI < 0 || sembalance == null) return;
+            Transform head = Bone(HumanBodyBones.Head);
+            if (bestR == null || bestI < 0 || head == null) return;
             float rad = 0.055f * _height;
             // The current weight becomes the rest weight that ResumeAvatarJaw restores.
             _jawRestBlendWeight = bestR.GetBlendShapeWeight(bestI);
@@ -241,8 +241,8 @@ namespace CloneMod
             {
                 type = 4,
                 role = 5,
-                a = sembalance,
-                c = sembalance,
+                a = head,
+                c = head,
                 rad = rad,
                 ext = 0f,
                 virtualJaw = true,
@@ -362,10 +362,10 @@ namespace CloneMod
             {
                 Handle h = _handles[i];
                 if (h.type != 0) continue;   // only limb chains have a hinge constraint
-                Vector3 down = (h.kind == 0)
+                Vector3 bend = (h.kind == 0)
                     ? -fwd + Vector3.down * 0.35f + side * h.side * 0.2f
                     : fwd + Vector3.up * 0.5f + side * h.side * 0.1f;
-                h.anat = down.normalized;
+                h.anat = bend.normalized;
                 // The pole starts equal to the anatomical bend and CaptureRestFrame may later
                 // replace it.
                 h.pole = h.anat;
@@ -585,10 +585,10 @@ namespace CloneMod
             int i;
             if (bone == null || _idx == null || !_idx.TryGetValue(bone.GetInstanceID(), out i) || i <= 0)
                 return desiredPv;
-            Quaternion poleRot = bone.parent != null ? RotInPivot(bone.parent) : Quaternion.identity;
+            Quaternion parentRot = bone.parent != null ? RotInPivot(bone.parent) : Quaternion.identity;
             // The base pose is lifted into pivot space through the current parent rotation, so the
             // limits follow the parent as it moves.
-            Quaternion baseWorld = poleRot * _baseLr[i];
+            Quaternion baseWorld = parentRot * _baseLr[i];
             Quaternion d = desiredPv * Quaternion.Inverse(baseWorld);
             float a; Vector3 ax; d.ToAngleAxis(out a, out ax);
             if (a > 180f) a -= 360f;
@@ -597,14 +597,14 @@ namespace CloneMod
             Vector3 f = _fwdAnat;
             // The sideways axis is rebuilt from forward and up rather than stored, so it always
             // stays perpendicular to both.
-            Vector3 vert = Vector3.Cross(Vector3.up, f).normalized;
+            Vector3 side = Vector3.Cross(Vector3.up, f).normalized;
             Vector3 aa = ax * a;
             // The pitch bound is asymmetric: the positive side is capped by down and the negative
             // side by upLim, both in degrees.
-            float cf = Mathf.Clamp(Vector3.Dot(aa, vert), -upLim, down);
+            float cf = Mathf.Clamp(Vector3.Dot(aa, side), -upLim, down);
             float cs = Mathf.Clamp(Vector3.Dot(aa, Vector3.up), -yaw, yaw);
             float cl = Mathf.Clamp(Vector3.Dot(aa, f), -roll, roll);
-            Vector3 v = vert * cf + Vector3.up * cs + f * cl;
+            Vector3 v = side * cf + Vector3.up * cs + f * cl;
             float m = v.magnitude;
             if (m < 1e-4f) return baseWorld;
             // The clamped components are recombined into a single axis-angle; a per-axis clamp can

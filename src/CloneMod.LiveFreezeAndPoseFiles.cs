@@ -478,7 +478,7 @@ public partial class CloneMod : MelonMod
             var sb = new StringBuilder();
             sb.AppendLine("CLONEPOSE\t1");
             sb.AppendLine("avatar\t" + AvatarName());
-            sb.AppendLine("height\t" + Fl(_height));
+            sb.AppendLine("height\t" + FormatFloat(_height));
             sb.AppendLine("time\t" + DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
             // The pivot is mirrored by a negative X scale (see SetPivot), so the sign of
             // localScale.x records the flip.
@@ -486,12 +486,12 @@ public partial class CloneMod : MelonMod
             sb.AppendLine("flip\t" + flip);
             Vector3 pp = pivotT.position;
             Quaternion qp = pivotT.rotation;
-            sb.AppendLine("pivot\t" + Fl(pp.x) + "\t" + Fl(pp.y) + "\t" + Fl(pp.z) + "\t" +
-                          Fl(qp.x) + "\t" + Fl(qp.y) + "\t" + Fl(qp.z) + "\t" + Fl(qp.w));
+            sb.AppendLine("pivot\t" + FormatFloat(pp.x) + "\t" + FormatFloat(pp.y) + "\t" + FormatFloat(pp.z) + "\t" +
+                          FormatFloat(qp.x) + "\t" + FormatFloat(qp.y) + "\t" + FormatFloat(qp.z) + "\t" + FormatFloat(qp.w));
             if (_hips != null)
             {
                 Vector3 hl = _hips.localPosition;
-                sb.AppendLine("hips\t" + Fl(hl.x) + "\t" + Fl(hl.y) + "\t" + Fl(hl.z));
+                sb.AppendLine("hips\t" + FormatFloat(hl.x) + "\t" + FormatFloat(hl.y) + "\t" + FormatFloat(hl.z));
             }
             for (int i = 1; i < _cloneT.Length; i++)
             {
@@ -502,7 +502,7 @@ public partial class CloneMod : MelonMod
                 if (!handleIdx.TryGetValue(cl.GetInstanceID(), out hi)) hi = -1;
                 Quaternion qr = cl.localRotation;
                 sb.AppendLine("b\t" + PathOf(cl, _clone.transform) + "\t" + hi + "\t" +
-                              Fl(qr.x) + "\t" + Fl(qr.y) + "\t" + Fl(qr.z) + "\t" + Fl(qr.w));
+                              FormatFloat(qr.x) + "\t" + FormatFloat(qr.y) + "\t" + FormatFloat(qr.z) + "\t" + FormatFloat(qr.w));
             }
             return sb.ToString();
         }
@@ -571,13 +571,13 @@ public partial class CloneMod : MelonMod
         return slot == -1 ? "Undo" : slot == -2 ? "Redo" : (slot == 0 ? "Quick" : "Slot " + slot);
     }
 
-    private static string Fl(float v)
+    private static string FormatFloat(float v)
     {
-        // Writing with the round-trip format under invariant culture, and reading back with Pf,
-        // keeps decimal separators and exact float values stable across system locales.
+        // Writing with the round-trip format under invariant culture, and reading back with
+        // ParseFloat, keeps decimal separators and exact float values stable across system locales.
         return v.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
     }
-    private static float Pf(string s)
+    private static float ParseFloat(string s)
     {
         return float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
     }
@@ -688,18 +688,18 @@ public partial class CloneMod : MelonMod
                     switch (f[0])
                     {
                         case "avatar": savedAvatar = f[1]; break;
-                        case "height": bh = Pf(f[1]); break;
+                        case "height": bh = ParseFloat(f[1]); break;
                         case "flip": flip = f[1] == "1"; break;
                         case "pivot":
                             if (f.Length >= 8)
                             {
-                                vp = new Vector3(Pf(f[1]), Pf(f[2]), Pf(f[3]));
-                                qpi = new Quaternion(Pf(f[4]), Pf(f[5]), Pf(f[6]), Pf(f[7])).normalized;
+                                vp = new Vector3(ParseFloat(f[1]), ParseFloat(f[2]), ParseFloat(f[3]));
+                                qpi = new Quaternion(ParseFloat(f[4]), ParseFloat(f[5]), ParseFloat(f[6]), ParseFloat(f[7])).normalized;
                                 havePiv = true;
                             }
                             break;
                         case "hips":
-                            if (f.Length >= 4) { vh = new Vector3(Pf(f[1]), Pf(f[2]), Pf(f[3])); haveHips = true; }
+                            if (f.Length >= 4) { vh = new Vector3(ParseFloat(f[1]), ParseFloat(f[2]), ParseFloat(f[3])); haveHips = true; }
                             break;
                         case "b":
                         {
@@ -720,7 +720,7 @@ public partial class CloneMod : MelonMod
                             // covers both "not found" (-1) and the root. Skipped bones stay
                             // untouched here, as they are in live copying.
                             if (ci <= 0 || _skip[ci]) break;
-                            _cloneT[ci].localRotation = new Quaternion(Pf(f[3]), Pf(f[4]), Pf(f[5]), Pf(f[6])).normalized;
+                            _cloneT[ci].localRotation = new Quaternion(ParseFloat(f[3]), ParseFloat(f[4]), ParseFloat(f[5]), ParseFloat(f[6])).normalized;
                             applied++;
                             break;
                         }

@@ -12,7 +12,7 @@ public partial class CloneMod : MelonMod
         Color yellow = Color.yellow, magenta = Color.magenta, green = Color.green;
         Color orange = new Color(1f, 0.55f, 0.2f), gold = new Color(1f, 0.8f, 0.4f),
               cyan = Color.cyan, lilac = new Color(0.45f, 0.65f, 1f), mauve = new Color(0.9f, 0.6f, 1f),
-              zcyan = new Color(0.4f, 0.9f, 1f), mint = new Color(0.5f, 0.9f, 0.6f), gray = Color.gray;
+              lightCyan = new Color(0.4f, 0.9f, 1f), mint = new Color(0.5f, 0.9f, 0.6f), gray = Color.gray;
         var root = Page.Root.CreatePage("CloneMod v10", Color.white);
         var cloneSlot = root.CreateInt("Clone # (1-5)", Color.cyan, 1, 1, 1, MAX_CLONES, SetActiveSlot);
         // The getter shows the selected slot counting from 1, while _active counts from 0.
@@ -101,27 +101,27 @@ public partial class CloneMod : MelonMod
             () => RunActive(w => w.StartFingerGestureCountdown(left: false)));
 
         // Eye targets for the selected clone. "Both" sets the left and right eye together.
-        var eyes = root.CreatePage("Eyes", zcyan);
-        eyes.CreateFunction("Both: Player Head", zcyan, () => RunActive(w => w.SetEyesBoth(EyesTargetSource.PlayerHead)));
-        eyes.CreateFunction("Both: Player Left Hand", zcyan, () => RunActive(w => w.SetEyesBoth(EyesTargetSource.PlayerLeftHand)));
-        eyes.CreateFunction("Both: Player Right Hand", zcyan, () => RunActive(w => w.SetEyesBoth(EyesTargetSource.PlayerRightHand)));
-        eyes.CreateFunction("Both: Clone Left Hand", zcyan, () => RunActive(w => w.SetEyesBoth(EyesTargetSource.CloneLeftHand)));
-        eyes.CreateFunction("Both: Clone Right Hand", zcyan, () => RunActive(w => w.SetEyesBoth(EyesTargetSource.CloneRightHand)));
-        eyes.CreateFunction("Look At Me", zcyan, () => RunActive(w => w.ToggleLookAtMe()));
+        var eyes = root.CreatePage("Eyes", lightCyan);
+        eyes.CreateFunction("Both: Player Head", lightCyan, () => RunActive(w => w.SetEyesBoth(EyesTargetSource.PlayerHead)));
+        eyes.CreateFunction("Both: Player Left Hand", lightCyan, () => RunActive(w => w.SetEyesBoth(EyesTargetSource.PlayerLeftHand)));
+        eyes.CreateFunction("Both: Player Right Hand", lightCyan, () => RunActive(w => w.SetEyesBoth(EyesTargetSource.PlayerRightHand)));
+        eyes.CreateFunction("Both: Clone Left Hand", lightCyan, () => RunActive(w => w.SetEyesBoth(EyesTargetSource.CloneLeftHand)));
+        eyes.CreateFunction("Both: Clone Right Hand", lightCyan, () => RunActive(w => w.SetEyesBoth(EyesTargetSource.CloneRightHand)));
+        eyes.CreateFunction("Look At Me", lightCyan, () => RunActive(w => w.ToggleLookAtMe()));
         eyes.CreateFunction("Stop", Color.red, () => RunActive(w => w.StopEyes()));
-        var separate = eyes.CreatePage("Separate", zcyan);
-        var left = separate.CreatePage("Left Eye", zcyan);
-        left.CreateFunction("Player Head", zcyan, () => RunActive(w => w.SetEyeSingle(true, EyesTargetSource.PlayerHead)));
-        left.CreateFunction("Player Left Hand", zcyan, () => RunActive(w => w.SetEyeSingle(true, EyesTargetSource.PlayerLeftHand)));
-        left.CreateFunction("Player Right Hand", zcyan, () => RunActive(w => w.SetEyeSingle(true, EyesTargetSource.PlayerRightHand)));
-        left.CreateFunction("Clone Left Hand", zcyan, () => RunActive(w => w.SetEyeSingle(true, EyesTargetSource.CloneLeftHand)));
-        left.CreateFunction("Clone Right Hand", zcyan, () => RunActive(w => w.SetEyeSingle(true, EyesTargetSource.CloneRightHand)));
-        var right = separate.CreatePage("Right Eye", zcyan);
-        right.CreateFunction("Player Head", zcyan, () => RunActive(w => w.SetEyeSingle(false, EyesTargetSource.PlayerHead)));
-        right.CreateFunction("Player Left Hand", zcyan, () => RunActive(w => w.SetEyeSingle(false, EyesTargetSource.PlayerLeftHand)));
-        right.CreateFunction("Player Right Hand", zcyan, () => RunActive(w => w.SetEyeSingle(false, EyesTargetSource.PlayerRightHand)));
-        right.CreateFunction("Clone Left Hand", zcyan, () => RunActive(w => w.SetEyeSingle(false, EyesTargetSource.CloneLeftHand)));
-        right.CreateFunction("Clone Right Hand", zcyan, () => RunActive(w => w.SetEyeSingle(false, EyesTargetSource.CloneRightHand)));
+        var separate = eyes.CreatePage("Separate", lightCyan);
+        var left = separate.CreatePage("Left Eye", lightCyan);
+        left.CreateFunction("Player Head", lightCyan, () => RunActive(w => w.SetEyeSingle(true, EyesTargetSource.PlayerHead)));
+        left.CreateFunction("Player Left Hand", lightCyan, () => RunActive(w => w.SetEyeSingle(true, EyesTargetSource.PlayerLeftHand)));
+        left.CreateFunction("Player Right Hand", lightCyan, () => RunActive(w => w.SetEyeSingle(true, EyesTargetSource.PlayerRightHand)));
+        left.CreateFunction("Clone Left Hand", lightCyan, () => RunActive(w => w.SetEyeSingle(true, EyesTargetSource.CloneLeftHand)));
+        left.CreateFunction("Clone Right Hand", lightCyan, () => RunActive(w => w.SetEyeSingle(true, EyesTargetSource.CloneRightHand)));
+        var right = separate.CreatePage("Right Eye", lightCyan);
+        right.CreateFunction("Player Head", lightCyan, () => RunActive(w => w.SetEyeSingle(false, EyesTargetSource.PlayerHead)));
+        right.CreateFunction("Player Left Hand", lightCyan, () => RunActive(w => w.SetEyeSingle(false, EyesTargetSource.PlayerLeftHand)));
+        right.CreateFunction("Player Right Hand", lightCyan, () => RunActive(w => w.SetEyeSingle(false, EyesTargetSource.PlayerRightHand)));
+        right.CreateFunction("Clone Left Hand", lightCyan, () => RunActive(w => w.SetEyeSingle(false, EyesTargetSource.CloneLeftHand)));
+        right.CreateFunction("Clone Right Hand", lightCyan, () => RunActive(w => w.SetEyeSingle(false, EyesTargetSource.CloneRightHand)));
         eyes.CreateFunction("Reset Eyes", Color.red, () => RunActive(w => w.ResetEyes()));
 
         var ragPage = root.CreatePage("Ragdoll", orange);

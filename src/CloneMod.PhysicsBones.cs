@@ -244,7 +244,7 @@ public partial class CloneMod : MelonMod
     // Elasticity, Stiffness, Inert, CheckCollision, or ColliderPretend.
     bool ApplyMirroredPhysicsParticles(object instance)
     {
-        IEnumerable trees = RC(instance, "m_ParticleTrees") as IEnumerable;
+        IEnumerable trees = ReadField(instance, "m_ParticleTrees") as IEnumerable;
         if (trees == null) return false;
         Behaviour b = instance as Behaviour;
         // HashSet.Add returns false for an id it already holds, so the scale check and any warning
@@ -270,14 +270,14 @@ public partial class CloneMod : MelonMod
         int applied = 0;
         foreach (object tree in trees)
         {
-            IList particles = RC(tree, "m_Particles") as IList;
+            IList particles = ReadField(tree, "m_Particles") as IList;
             if (particles == null) continue;
             // Index 0 is skipped because it is the root particle of the tree and has no parent
             // bone to rotate.
             for (int i = 1; i < particles.Count; i++)
             {
                 object p = particles[i];
-                object parentObj = RC(p, "m_ParentIndex");
+                object parentObj = ReadField(p, "m_ParentIndex");
                 if (!(parentObj is int)) continue;
                 int parentIndex = (int)parentObj;
                 // The parent index is read by reflection, so it is range-checked before indexing
@@ -285,11 +285,11 @@ public partial class CloneMod : MelonMod
                 if (parentIndex < 0 || parentIndex >= particles.Count) continue;
                 object parent = particles[parentIndex];
 
-                Transform child = RC(p, "m_Transform") as Transform;
-                Transform parentTransform = RC(parent, "m_Transform") as Transform;
-                object posObj = RC(p, "m_Position");
-                object parentPosObj = RC(parent, "m_Position");
-                object childCountObj = RC(parent, "m_ChildCount");
+                Transform child = ReadField(p, "m_Transform") as Transform;
+                Transform parentTransform = ReadField(parent, "m_Transform") as Transform;
+                object posObj = ReadField(p, "m_Position");
+                object parentPosObj = ReadField(parent, "m_Position");
+                object childCountObj = ReadField(parent, "m_ChildCount");
                 if (!(posObj is Vector3) || !(parentPosObj is Vector3)) continue;
 
                 Vector3 pos = (Vector3)posObj;
@@ -306,7 +306,7 @@ public partial class CloneMod : MelonMod
                     if (child != null) restTail = child.localPosition;
                     else
                     {
-                        object endOffset = RC(p, "m_EndOffset");
+                        object endOffset = ReadField(p, "m_EndOffset");
                         if (endOffset is Vector3) restTail = (Vector3)endOffset;
                     }
 
@@ -346,16 +346,16 @@ public partial class CloneMod : MelonMod
     {
         // This returns early when nothing is grabbed, which keeps the per-frame postfix cheap.
         if (_physGrabOverrideActive.Count == 0) return;
-        IEnumerable trees = RC(instance, "m_ParticleTrees") as IEnumerable;
+        IEnumerable trees = ReadField(instance, "m_ParticleTrees") as IEnumerable;
         if (trees == null) return;
         foreach (object tree in trees)
         {
-            IList particles = RC(tree, "m_Particles") as IList;
+            IList particles = ReadField(tree, "m_Particles") as IList;
             if (particles == null) continue;
             for (int i = 0; i < particles.Count; i++)
             {
                 object p = particles[i];
-                Transform t = RC(p, "m_Transform") as Transform;
+                Transform t = ReadField(p, "m_Transform") as Transform;
                 if (t == null) continue;
                 int id = t.GetInstanceID();
                 bool active;

@@ -514,8 +514,8 @@ public partial class CloneMod : MelonMod
 
     private void HandleRagdollGrabToggleInput(Grab g, Transform hand, float reach, bool allowBuild)
     {
-        bool right = (g == _grab[0]);
-        bool held = HandGripHeld(right);
+        bool left = (g == _grab[0]);
+        bool held = HandGripHeld(left);
         bool press = held && !g.prev;
         bool release = !held && g.prev;
         g.prev = held;
@@ -558,8 +558,8 @@ public partial class CloneMod : MelonMod
         float reach = PrefReach.Value * _height;
         for (int s = 0; s < 2; s++)
         {
-            bool right = (s == 0);
-            Transform hand = HandT(right);
+            bool left = (s == 0);
+            Transform hand = HandT(left);
             if (hand == null) continue;
             HandleRagdollGrabToggleInput(_grab[s], hand, reach, false);
         }
@@ -590,12 +590,12 @@ public partial class CloneMod : MelonMod
         float reach = PrefReach.Value * _height;
         for (int s = 0; s < 2; s++)
         {
-            bool right = (s == 0);
-            Transform hand = HandT(right);
+            bool left = (s == 0);
+            Transform hand = HandT(left);
             if (hand == null) continue;
             Grab g = _grab[s];
 
-            bool held = HandGripHeld(right);
+            bool held = HandGripHeld(left);
             bool press = held && !g.prev;
             bool release = !held && g.prev;
             g.prev = held;

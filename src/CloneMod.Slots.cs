@@ -123,7 +123,7 @@ namespace CloneMod
         private static Vector3 V3(Vector4 v) { return new Vector3(v.x, v.y, v.z); }
 
         // Finds Il2Cpp member data without using Harmony's GetField instance-wide search.
-        private static object RC(object owner, string name)
+        private static object ReadField(object owner, string name)
         {
             if (owner == null) return null;
             // The cache is keyed by runtime type and name, and a failed lookup is stored as null

@@ -128,8 +128,8 @@ public partial class CloneMod : MelonMod
             GameObject src = BoneLib.Player.Avatar.gameObject;
             // The crate prefab is only needed for a clean model or the head fix; otherwise the
             // live avatar itself is duplicated.
-            bool needDummySlim = PrefCleanModel.Value || PrefHeadFix.Value;
-            if (!needDummySlim) { FinishSpawn(src, null); return; }
+            bool needPrefab = PrefCleanModel.Value || PrefHeadFix.Value;
+            if (!needPrefab) { FinishSpawn(src, null); return; }
 
             AvatarCrate crate = null;
             try { crate = BoneLib.Player.RigManager.AvatarCrate.Crate; } catch { }
