@@ -89,7 +89,7 @@ public partial class CloneMod : MelonMod
         for (int i = 0; i < _cloneBodyColliders.Count; i++)
         {
             var bc = _cloneBodyColliders[i];
-            if (bc is Collider && (Collider)bc == col)
+            if (bc == col)
                 return true;
         }
         // IsChildOf on a destroyed transform can throw, so each hierarchy test is guarded on its
@@ -118,7 +118,7 @@ public partial class CloneMod : MelonMod
                 for (int i = 0; i < wrk._cloneBodyColliders.Count; i++)
                 {
                     var bc = wrk._cloneBodyColliders[i];
-                    if (bc is Collider && (Collider)bc == col) return true;
+                    if (bc == col) return true;
                 }
             }
         }
@@ -196,7 +196,7 @@ public partial class CloneMod : MelonMod
             // Arms rest their tip 2% of the height above the ground, and legs rest their tip one
             // foot radius above it.
             float foot = isArm ? 0.02f * _height : _rFoot;
-            var target = ((Func<Vector3>) (() => { var v = h.anchor; float gy; if (GroundAt(h.anchor, out gy)) v.y = gy + foot; return v; }))();
+            var target = h.anchor; float gy; if (GroundAt(h.anchor, out gy)) target.y = gy + foot;
             Vector3 o = h.a.position;
             // The target is clamped to 98% of the full chain length so the solver never gets a
             // fully straight or unreachable pose. Example: segments of 0.4 and 0.4 give a reach of
@@ -314,8 +314,7 @@ public partial class CloneMod : MelonMod
         float chestW = (lArm != null && rArm != null)
             ? (lArm.position - rArm.position).magnitude : 0.2f * k;
         // Pelvis radius is 65% of the hip-joint spacing, clamped to 5%–10% of the height. Example:
-        // a spacing of 0.2 at height 1.8 gives 0.13, which is clamped to 0.18*… 0.18 max, so 0.13
-        // stands.
+        // a spacing of 0.2 at height 1.8 gives 0.13, inside the 0.09–0.18 range, so 0.13 stands.
         _rPel = Mathf.Clamp(pelvisW * 0.65f, 0.05f * k, 0.10f * k);
         _rChest = Mathf.Clamp(chestW * 0.3f, 0.05f * k, 0.095f * k);
     }
@@ -562,7 +561,7 @@ public partial class CloneMod : MelonMod
         if (_clone == null || Player.RigManager == null) return;
         try
         {
-            var found = new System.Collections.Generic.List<Component>();
+            var found = new List<Component>();
             var behs = Player.RigManager.GetComponentsInChildren<MonoBehaviour>(true);
             for (int i = 0; i < behs.Length; i++)
             {

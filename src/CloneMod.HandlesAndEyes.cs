@@ -202,8 +202,7 @@ public partial class CloneMod : MelonMod
     }
     private void ToggleLookAtMe()
     {
-        EyesMode m = (EyesMode)PrefEyesMode.Value; bool looking = m != EyesMode.Off;
-        if (looking) StopEyes(); else SetEyesBoth(EyesTargetSource.PlayerHead);
+        if ((EyesMode)PrefEyesMode.Value != EyesMode.Off) StopEyes(); else SetEyesBoth(EyesTargetSource.PlayerHead);
     }
     private void OnEyesModeChanged()
     {

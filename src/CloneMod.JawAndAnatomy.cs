@@ -625,7 +625,7 @@ namespace CloneMod
                 if (h.a == null || h.b == null) continue;
                 bool used = false;
                 // Reference comparison: a limb held by either grab slot keeps its current scale.
-                for (int g = 0; g < 2; g++) if (_grab[g].attached && (object)_grab[g].limb == (object)h) { used = true; break; }
+                for (int g = 0; g < 2; g++) if (_grab[g].attached && _grab[g].limb == h) { used = true; break; }
                 if (used) continue;
                 // Eases 20 % of the remaining gap per call back toward the stored scales.
                 h.a.localScale = Vector3.Lerp(h.a.localScale, h.scaleA, 0.2f);

@@ -349,8 +349,7 @@ public partial class CloneMod : MelonMod
         if (_clone == null || _frozen) return;
         // Unragdolling first lets the freeze bake the live pose.
         if (_ragdolled) UnragdollClone();          // come back from ragdoll first so the freeze bakes the live pose
-        bool applyAuthoredReset = PrefResetPhysicsOnFreeze.Value;
-        if (applyAuthoredReset)
+        if (PrefResetPhysicsOnFreeze.Value)
         {
             // Put authored PhysBone bones and their particles back together
             // before the rest pose is captured.

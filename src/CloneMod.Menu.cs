@@ -16,7 +16,7 @@ public partial class CloneMod : MelonMod
         var root = Page.Root.CreatePage("CloneMod v10", Color.white);
         var cloneSlot = root.CreateInt("Clone # (1-5)", Color.cyan, 1, 1, 1, MAX_CLONES, SetActiveSlot);
         // The getter shows the selected slot counting from 1, while _active counts from 0.
-        _menuEls.Add((cloneSlot, () => (object)(_active + 1)));
+        _menuEls.Add((cloneSlot, () => _active + 1));
         root.CreateFunction("Spawn Clone", Color.green, Spawn);
         root.CreateFunction("Despawn",     Color.red, Despawn);
         root.CreateFunction("Despawn All", Color.red, DespawnAll);

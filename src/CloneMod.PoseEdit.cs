@@ -421,7 +421,7 @@ public partial class CloneMod : MelonMod
 
         // Held flags are rebuilt every frame by the grab code, so a released bone is free again
         // next frame.
-        System.Array.Clear(_held, 0, _held.Length);
+        Array.Clear(_held, 0, _held.Length);
         for (int ji = 0; ji < _handles.Count; ji++)
             if (_handles[ji].type == 4) _handles[ji].jawBlendHeld = false;
         _pulled = false;
@@ -517,8 +517,7 @@ public partial class CloneMod : MelonMod
     {
         if (_handles == null || PrefReturn == null) return;
         
-        bool spring = PrefReturn.Value == ReturnMode.Spring;
-        if (!spring) return;
+        if (PrefReturn.Value != ReturnMode.Spring) return;
         // This runs four times faster than bone springs at the same setting.
         float w = 1f - Mathf.Exp(-Mathf.Max(1f, PrefSpringSpeed.Value) * 4f * dt);
         for (int hi = 0; hi < _handles.Count; hi++)

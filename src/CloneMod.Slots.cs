@@ -22,18 +22,18 @@ namespace CloneMod
         private const int MAX_CLONES = 5, POSE_SLOTS = 30;
 
         // Declares all saved preferences for clone movement, grabbing, physics, eyes, and collision values.
-        private static MelonLoader.MelonPreferences_Category _cat;
+        private static MelonPreferences_Category _cat;
         private CloneValue<float> PrefAngle, PrefDist, PrefSpringSpeed, PrefGrabStrength;
-        private static MelonLoader.MelonPreferences_Entry<float> PrefFreezeDelay, PrefReach, PrefHandSpeed;
-        private static MelonLoader.MelonPreferences_Entry<bool> PrefPlayerCanPushClones;
+        private static MelonPreferences_Entry<float> PrefFreezeDelay, PrefReach, PrefHandSpeed;
+        private static MelonPreferences_Entry<bool> PrefPlayerCanPushClones;
 
         private CloneValue<float> PrefJawAngle, PrefFingerGestureDelay;
         private CloneValue<bool> PrefMirror, PrefPelvisRot, PrefPullBody;
-        private static MelonLoader.MelonPreferences_Entry<bool> PrefBeeps;
+        private static MelonPreferences_Entry<bool> PrefBeeps;
         private CloneValue<bool> PrefLoadFreeze, PrefLoadGround;
 
         // Selects which file slot that character mod saves and loads.
-        private static MelonLoader.MelonPreferences_Entry<int> PrefSlot;
+        private static MelonPreferences_Entry<int> PrefSlot;
         private CloneValue<bool> PrefColliders, PrefHeadFix, PrefCleanModel, PrefTrackHead;
         private CloneValue<bool> PrefGrabBones, PrefStickyGrab, PrefGroundLegs, PrefGroundArms;
         private CloneValue<bool> PrefLoadPlacement;
@@ -115,7 +115,7 @@ namespace CloneMod
         private bool _suppressHistory;
         private float _colliderRescanAt;
         private static CloneMod _physicsMirrorPatchOwner;
-        private static HarmonyLib.Harmony _physicsMirrorHarmony;
+        private static Harmony _physicsMirrorHarmony;
         private static MethodInfo _gripM;
         private static bool _gripFloat, _gripSearched;
 

@@ -435,7 +435,7 @@ public partial class CloneMod : MelonMod
             if (db == null) continue;
             try
             {
-                FieldInfo trees = ((object)db).GetType().GetField("m_ParticleTrees",
+                FieldInfo trees = db.GetType().GetField("m_ParticleTrees",
                     BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
                 if (trees == null) continue;
 
@@ -464,10 +464,9 @@ public partial class CloneMod : MelonMod
                             _skip[idx] = true;
                             added++;
                         }
-                        int tid = tr.GetInstanceID();
                         // The ID is recorded even for particles outside the matched bone set, so
                         // they can be recognised by ID later.
-                        _physSkipIds.Add(tid);
+                        _physSkipIds.Add(tr.GetInstanceID());
                     }
                 }
             }
