@@ -326,8 +326,8 @@ public partial class CloneMod : MelonMod
             if (h.type == 3 && !PrefGrabBones.Value) continue;  // bone handles only when the grab-bones pref is on
             if (h.a == null || h.c == null) continue;
             if (h.type == 0 && h.b == null) continue;
-            Vector3 hp2, tip; HandleSeg(h, out hp2, out tip);
-            Vector3 p = ClosestOnSeg(hp, hp2, tip);
+            Vector3 segStart, tip; HandleSeg(h, out segStart, out tip);
+            Vector3 p = ClosestOnSeg(hp, segStart, tip);
             float cd = (p - hp).magnitude;
             if (cd > h.rad + reach) continue;
             // The score is the distance to the capsule surface. Pelvis handles carry a
@@ -335,7 +335,7 @@ public partial class CloneMod : MelonMod
             // Scores within 1 cm count as ties and go to the nearer capsule centre.
             float ed = cd - h.rad + (h.type == 2 ? 0.05f * _height : 0f);
             if (h.type == 3) ed += 0.03f;
-            float mid = (hp - (hp2 + tip) * 0.5f).magnitude;  // distance to capsule center, tie-breaker
+            float mid = (hp - (segStart + tip) * 0.5f).magnitude;  // distance to capsule center, tie-breaker
             if (ed < bd - 0.01f) { bd = ed; best = h; bmid = mid; }
             else if (Mathf.Abs(ed - bd) < 0.01f && mid < bmid) { best = h; bmid = mid; }
         }

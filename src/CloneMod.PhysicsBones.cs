@@ -612,15 +612,15 @@ public partial class CloneMod : MelonMod
                 // not necessarily the bone that matches.
                 if (srcB[j].GetType() == cb.GetType()) { sb = srcB[j]; break; }
             }
-            StringBuilder sb2 = new StringBuilder();
-            sb2.Append("[Clone] Phys param compare: ");
+            StringBuilder line = new StringBuilder();
+            line.Append("[Clone] Phys param compare: ");
             for (int p = 0; p < probes.Length; p++)
             {
                 object sv = sb != null ? ReadPhysicsMember(sb, probes[p]) : null;
                 object cv = ReadPhysicsMember(cb, probes[p]);
-                sb2.Append(probes[p]).Append(" src=").Append(sv ?? "?").Append(" clone=").Append(cv ?? "?").Append(" | ");
+                line.Append(probes[p]).Append(" src=").Append(sv ?? "?").Append(" clone=").Append(cv ?? "?").Append(" | ");
             }
-            if (logged < 1) MelonLogger.Msg(sb2.ToString());
+            if (logged < 1) MelonLogger.Msg(line.ToString());
             // m_IsPlayerBone lerps solved particles toward source marker
             // transforms in ApplyTransforms, which defeats the bounded
             // core-bone drift clamp.

@@ -152,10 +152,10 @@ public partial class CloneMod : MelonMod
                 // turn, so small tremors barely affect the bone.
                 want = Quaternion.Slerp(want, dHand, Mathf.Clamp01(handTw / 75f));
             }
-            Quaternion bef2 = limb.a.localRotation;
+            Quaternion before = limb.a.localRotation;
             SetRotInPivot(limb.a, rigid ? want : Quaternion.Slerp(lrA, want, pLerp));
             ClampToLimit(limb.a, limb.limit);
-            TrackVel(limb.a, bef2, dt); MarkEdited(limb.a, true);
+            TrackVel(limb.a, before, dt); MarkEdited(limb.a, true);
             return;
         }
 
@@ -167,10 +167,10 @@ public partial class CloneMod : MelonMod
             Vector3 vOld = f - j, vNew = tipC - j;
             if (vOld.sqrMagnitude > 1e-8f && vNew.sqrMagnitude > 1e-8f)
             {
-                Quaternion bef2 = limb.a.localRotation;
+                Quaternion before = limb.a.localRotation;
                 SetRotInPivot(limb.a, Quaternion.FromToRotation(vOld, vNew) * RotInPivot(limb.a));
                 ClampToLimit(limb.a, limb.limit);
-                TrackVel(limb.a, bef2, dt); MarkEdited(limb.a, true);
+                TrackVel(limb.a, before, dt); MarkEdited(limb.a, true);
             }
 
             // Chain-follow: nudge the neighbouring spine bone in the same direction, weighted by SpineChainFollow.
@@ -265,10 +265,10 @@ public partial class CloneMod : MelonMod
             Vector3 vOld = f - j, vNew = tipC - j;
             if (vOld.sqrMagnitude > 1e-8f && vNew.sqrMagnitude > 1e-8f)
             {
-                Quaternion bef2 = limb.a.localRotation;
+                Quaternion before = limb.a.localRotation;
                 SetRotInPivot(limb.a, Quaternion.FromToRotation(vOld, vNew) * RotInPivot(limb.a));
                 limitMoved = ClampToLimit(limb.a, limb.limit);
-                TrackVel(limb.a, bef2, dt); MarkEdited(limb.a, true);
+                TrackVel(limb.a, before, dt); MarkEdited(limb.a, true);
             }
         }
         if (PrefRotateHand.Value)
@@ -305,11 +305,11 @@ public partial class CloneMod : MelonMod
         if (limb.role == 1 || limb.role == 3)
         {
             float spLerp = rigid ? 1f : Mathf.Clamp01(1f - Mathf.Exp(-8f * s * dt));
-            bool leaned2 = LeanSpine(limb.c, target, spLerp, dt);
+            bool leaned = LeanSpine(limb.c, target, spLerp, dt);
             if (BodyPullNeeded(limb, target))
             {
                 if (rigid) RigidPull(target - limb.c.position, dt, s, false);
-                else if (leaned2) MovePivotSmooth(target - limb.c.position, dt, s, false);
+                else if (leaned) MovePivotSmooth(target - limb.c.position, dt, s, false);
             }
         }
         else if (BodyPullNeeded(limb, target))

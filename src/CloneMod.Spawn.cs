@@ -226,14 +226,14 @@ public partial class CloneMod : MelonMod
             for (int i = 0; i < n; i++) { _baseLr[i] = Quaternion.identity; _idx[_cloneT[i].GetInstanceID()] = i; }
             if (usedDummy && PrefHeadFix.Value)
             {
-                Transform cNk = gb[9];
+                Transform neck = gb[9];
                 // Loops start at 1 because index 0 is the clone root paired with the source root.
                 for (int i = 1; i < n; i++)
                 {
                     Transform ct = _cloneT[i];
                     // With the head fix, head and neck receive rotation only, so differing prefab
                     // proportions do not pull them out of place.
-                    if (ct == _head || (cNk != null && ct == cNk)) _noPos[i] = true;
+                    if (ct == _head || (neck != null && ct == neck)) _noPos[i] = true;
                 }
             }
             if (usedDummy && _head != null && !PrefTrackHead.Value)
