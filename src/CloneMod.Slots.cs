@@ -32,7 +32,7 @@ namespace CloneMod
         private static MelonPreferences_Entry<bool> PrefBeeps;
         private CloneValue<bool> PrefLoadFreeze, PrefLoadGround;
 
-        // Selects which file slot that character mod saves and loads.
+        // Selects which file slot poses are saved to and loaded from.
         private static MelonPreferences_Entry<int> PrefSlot;
         private CloneValue<bool> PrefColliders, PrefHeadFix, PrefCleanModel, PrefTrackHead;
         private CloneValue<bool> PrefGrabBones, PrefStickyGrab, PrefGroundLegs, PrefGroundArms;
@@ -122,7 +122,7 @@ namespace CloneMod
         // Converts a 4D Unity vector into a normal Vector3 by dropping the fourth component.
         private static Vector3 V3(Vector4 v) { return new Vector3(v.x, v.y, v.z); }
 
-        // Finds Il2Cpp member data without using Harmony's GetField instance-wide search.
+        // Reads an instance field by name, searching base types too, with each lookup cached.
         private static object ReadField(object owner, string name)
         {
             if (owner == null) return null;
@@ -525,7 +525,7 @@ namespace CloneMod
             return best;
         }
 
-        // Stores the chosen worker for this frame and clears muscle input left by a previous interaction.
+        // Stores the chosen worker for this frame and clears grip state left by a previous interaction.
         private CloneMod SetInteractionWorker(CloneMod target)
         {
             // Leftover grab state is cleared only when ownership moves to a new worker, so an
