@@ -354,7 +354,7 @@ namespace CloneMod
             try
             {
                 // The dot count marks the slot: slot index 2 shows three dots, capped at five.
-                int dotCount = Mathf.Clamp(_slotIndex + 1, 1, 5);
+                int dotCount = Mathf.Clamp(_slotIndex + 1, 1, MAX_CLONES);
                 // Dot size follows body height: a 1.8 m clone gives 0.126, and heights above 2 m
                 // clamp to 0.14.
                 float dotSize = Mathf.Clamp(_height * 0.07f, 0.08f, 0.14f);
